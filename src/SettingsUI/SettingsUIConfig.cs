@@ -1,4 +1,5 @@
 using BepInEx.Configuration;
+using VikingQoL.Core;
 
 namespace VikingQoL.Modules.SettingsUI;
 

@@ -270,7 +270,7 @@ namespace VikingQoL.Modules.SettingsUI
             tabLayout.childForceExpandWidth = tabLayout.childForceExpandHeight = true;
 
             RectTransform content = UiKit.Stretch(UiKit.Child(_panel, "TabContent"), 40, 40, 96, 80);
-            UiKit.Image(content, "panel_interior_bkg_128", UiKit.Hex(0x1A140F, 0.85f), raycast: true);
+            UiKit.Image(content, "panel_interior_bkg_128", UiKit.Hex(0x1A140F, 0.85f));
 
             UiKit.Separator(UiKit.TopBand(UiKit.Child(_panel, "HeaderLine"), 96, 4, 40));
             RectTransform descLine = UiKit.Child(content, "DescriptionLine");

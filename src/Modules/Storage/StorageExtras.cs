@@ -41,7 +41,7 @@ namespace VikingQoL.Modules.Storage.Extras;
         if (ChestRules.IsShared(chest) && !ContainerService.Busy)
             ContainerService.Sort(chest, mode, (status, _) =>
             {
-                if (status != OpStatus.Success) Message("The chest didn't respond, try again.");
+                if (status != OpStatus.Ok) Message("The chest didn't respond, try again.");
             });
     }
 

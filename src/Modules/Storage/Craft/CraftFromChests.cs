@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using VikingQoL.Config;
-using VikingQoL.Config.Models;
 using VikingQoL.Core;
 using VikingQoL.Modules.Storage.Shared;
 using UnityEngine;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using VikingQoL.Config;
 using VikingQoL.Core;
 using VikingQoL.Modules.Storage.Shared;
 using UnityEngine;

@@ -19,7 +19,7 @@ internal static class ChestActions
 
     // What doesn't fit into the player's inventory goes back into the chest, else on the ground.
     // With a target slot the items go there, or swap with a different item there.
-    internal static void TakeToPlayer(Container chest, ItemDrop.ItemData item, int amount, Vector2i? target)
+    internal static void TakeToPlayer(Container chest, ItemDrop.ItemData item, int amount, Vector2i? target = null)
     {
         Vector2i source = item.m_gridPos;
         bool wholeStack = amount >= item.m_stack;
@@ -36,7 +36,7 @@ internal static class ChestActions
 
     // The target slot is used only for a whole stack when it's empty: a partial amount would leave the rest
     // stuck between two slots.
-    internal static void PutFromPlayer(Container chest, ItemDrop.ItemData item, int amount, Vector2i? target)
+    internal static void PutFromPlayer(Container chest, ItemDrop.ItemData item, int amount, Vector2i? target = null)
     {
         Player player = LocalPlayer;
         Inventory playerInventory = player.GetInventory();
@@ -92,7 +92,7 @@ internal static class ChestActions
         {
             Report(status);
             GiveToPlayer(chest, taken);
-        }, idsOnly: true); // amounts were worked out on a copy, a concurrent add to the chest shouldn't make them wrong
+        }, respectLocks: true); // amounts were worked out on a copy, a concurrent add to the chest shouldn't make them wrong
     }
 
     // Moves matching stacks into the chest in one request,
@@ -189,7 +189,7 @@ internal static class ChestActions
 
     // Puts the items into the preferred slot, else where they were, else stacks or anywhere,
     // then on the ground.
-    internal static void ReturnToPlayer(Container chest, Inventory items, Vector2i? preferred)
+    internal static void ReturnToPlayer(Container chest, Inventory items, Vector2i? preferred = null)
     {
         Inventory inventory = LocalPlayer?.GetInventory();
         if (inventory != null)

@@ -70,7 +70,7 @@ namespace VikingQoL.Modules.Storage.Shared
         private static string PeekBlock(Container chest)
         {
             // When the icons work and are chosen, they show the contents and the text block is left out.
-            if (StorageConfig.ChestPeekStyle.Value == ChestPeekStyle.NamesOnly && ChestPeekIcons.Working) return null;
+            if (StorageConfig.ChestPeekStyle.Value == ChestPeekStyle.Icons && ChestPeekIcons.Working) return null;
 
             ChestPeekData.Result read = ChestPeekData.Get(chest);
             return read == null ? null : ChestPeekData.TextOf(read);

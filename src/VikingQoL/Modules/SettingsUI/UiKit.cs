@@ -171,7 +171,7 @@ namespace VikingQoL.Modules.SettingsUI {
             return rt;
         }
 
-        internal static RectTransform TopBand(this RectTransform rt, float fromTop, float height, float margin) {
+        internal static RectTransform TopBand(this RectTransform rt, float fromTop, float height, float margin = 0f) {
             rt.anchorMin = new Vector2(0f, 1f);
             rt.anchorMax = new Vector2(1f, 1f);
             rt.pivot = new Vector2(0.5f, 1f);

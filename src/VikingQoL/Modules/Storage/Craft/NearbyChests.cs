@@ -152,7 +152,7 @@ namespace VikingQoL.Modules.Storage.Craft
 
         /// <summary>Stacks of a name across the chests. name == null counts everything.
         /// With matchWorldLevel, items below the current world level are left out.</summary>
-        internal static int Count(List<Container> chests, string name, int quality, bool matchWorldLevel)
+        internal static int Count(List<Container> chests, string name, int quality = -1, bool matchWorldLevel = true)
         {
             if (chests.Count == 0) return 0;
             // Every pass, even a cache hit: a chest locked this frame must not still count.

@@ -1,0 +1,8 @@
+using HarmonyLib;
+
+namespace VikingQoL.Modules.Storage.Extras;
+
+[HarmonyPatch]
+internal static class LockedSlotsUI
+{
+}

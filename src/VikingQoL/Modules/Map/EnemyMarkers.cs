@@ -1,0 +1,7 @@
+namespace VikingQoL.Modules.Map
+{
+    internal static class EnemyMarkers
+    {
+        internal static void Tick() { }
+    }
+}
