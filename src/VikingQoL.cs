@@ -157,7 +157,7 @@ namespace VikingQoL
         private void OnDestroy()
         {
             ConfigWatcher.Stop();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
         }
 
         /// <summary>Patch one class, logging instead of crashing if its target's gone.</summary>
