@@ -1,0 +1,122 @@
+// The tests' one boot and the few moves every test makes: the example's host starts the engine, loads
+// the plug-in from its DLL and starts a world once; each test then builds what it needs and acts as a
+// player does. Settings go back to their defaults and the test's objects are removed after each test.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Logging;
+using UnityEngine;
+using VikingQoL.Core;
+using VikingQoL.Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VikingQoL.Tests;
+
+public abstract class GameTest : IDisposable
+{
+    private static bool _booted;
+    private readonly HashSet<GameObject> _before;
+    private readonly int _logStart;
+
+    protected GameTest()
+    {
+        if (!_booted)
+        {
+            _booted = true;
+            Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "vqol-tests-" + Environment.ProcessId);
+            Host.Start(false);
+        }
+
+        ResetSettings();
+        Me.GetInventory().RemoveAll();
+        Me.transform.position = Vector3.zero;
+        Me.m_hovering = null;
+        MessageHud.History.Clear();
+        _logStart = ManualLogSource.History.Count;
+        _before = Roots();
+    }
+
+    public virtual void Dispose()
+    {
+        if (InventoryGui.instance != null) InventoryGui.instance.Hide();
+        foreach (GameObject go in Roots().Except(_before)) UnityEngine.Object.DestroyImmediate(go);
+        if (ZNet.instance == null || !ZNet.instance.IsServer())
+        {
+            if (ZNet.instance != null) UnityEngine.Object.DestroyImmediate(ZNet.instance.gameObject);
+            ZNet.StartServer(false);
+        }
+
+        ResetSettings();
+        Frames(2);
+    }
+
+    private static HashSet<GameObject> Roots() =>
+        UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+            .Where(t => t.parent == null).Select(t => t.gameObject).ToHashSet();
+
+    private static void ResetSettings()
+    {
+        ConfigSync.ClearServerValues();
+        foreach (var pair in ModConfig.File)
+            if (!Equals(pair.Value.BoxedValue, pair.Value.DefaultValue))
+                pair.Value.BoxedValue = pair.Value.DefaultValue;
+    }
+
+    protected static Player Me => Player.m_localPlayer;
+
+    protected static void Frames(int count = 1)
+    {
+        for (int i = 0; i < count; i++) EngineHost.Step();
+    }
+
+    protected static void Seconds(float seconds) => EngineHost.Run(seconds);
+
+    // A key pressed for one frame, with modifiers held around it.
+    protected static void PressKey(KeyCode key, params KeyCode[] held)
+    {
+        foreach (KeyCode modifier in held) Input.Press(modifier);
+        Input.Press(key);
+        Frames();
+        Input.Release(key);
+        foreach (KeyCode modifier in held) Input.Release(modifier);
+        Frames();
+    }
+
+    // Runs a console line; returns what it printed.
+    protected static List<string> Console(string line)
+    {
+        int start = global::Console.instance.m_chatBuffer.Count;
+        Host.Run(line);
+        return global::Console.instance.m_chatBuffer.Skip(start).ToList();
+    }
+
+    protected IEnumerable<string> LogLines => ManualLogSource.History.Skip(_logStart);
+    protected static List<string> Messages => MessageHud.History;
+
+    protected static ItemDrop.ItemData Give(string prefab, int amount)
+    {
+        ItemDrop.ItemData item = ObjectDB.instance.CreateItem(prefab, amount);
+        Me.GetInventory().AddItem(item);
+        return item;
+    }
+
+    // A wooden chest at pos: a piece the local player built, or one the world put there.
+    protected static Container Chest(Vector3 pos, bool built = true, params (string, int)[] contents)
+    {
+        var go = new GameObject("piece_chest_wood");
+        go.SetActive(false);
+        go.transform.position = pos;
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Piece>().m_name = "$piece_chest_wood";
+        Container chest = go.AddComponent<Container>();
+        go.SetActive(true);
+        if (built) go.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
+        foreach ((string prefab, int amount) in contents)
+            chest.GetInventory().AddItem(ObjectDB.instance.CreateItem(prefab, amount));
+        return chest;
+    }
+}
