@@ -210,3 +210,8 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         player.Message(MessageHud.MessageType.Center, moved > 0 ? "$msg_stackall " + moved : "$msg_stackall_none");
     }
 }
+
+// What a chest can belong to besides a building piece: a ship's or a cart's cargo, a grave.
+public class Ship : MonoBehaviour { }
+public class Vagon : MonoBehaviour { }
+public class TombStone : MonoBehaviour { }
