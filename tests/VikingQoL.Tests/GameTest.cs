@@ -37,26 +37,23 @@ public abstract class GameTest : IDisposable
         Me.m_hovering = null;
         MessageHud.History.Clear();
         _logStart = ManualLogSource.History.Count;
-        _before = Roots();
+        _before = Host.Roots();
     }
 
     public virtual void Dispose()
     {
         if (InventoryGui.instance != null) InventoryGui.instance.Hide();
-        foreach (GameObject go in Roots().Except(_before)) UnityEngine.Object.DestroyImmediate(go);
-        if (ZNet.instance == null || !ZNet.instance.IsServer())
+        // A test that left the world (or joined another as a client) gets a new single-player world.
+        if (ZNet.instance == null || !ZNet.instance.IsServer() || !Me)
         {
-            if (ZNet.instance != null) UnityEngine.Object.DestroyImmediate(ZNet.instance.gameObject);
-            ZNet.StartServer(false);
+            Host.StopWorld();
+            Host.StartWorld(false);
         }
+        else foreach (GameObject go in Host.Roots().Except(_before)) UnityEngine.Object.DestroyImmediate(go);
 
         ResetSettings();
         Frames(2);
     }
-
-    private static HashSet<GameObject> Roots() =>
-        UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
-            .Where(t => t.parent == null).Select(t => t.gameObject).ToHashSet();
 
     private static void ResetSettings()
     {
