@@ -63,10 +63,11 @@ public class CoreTests : GameTest
     [Fact]
     public void A_hand_edit_of_the_file_is_reloaded_while_playing()
     {
+        Seconds(2.5f); // past the mod's own saves
         string path = ModConfig.File.ConfigFilePath;
         File.WriteAllText(path, File.ReadAllText(path).Replace("StackMultiplier = 5", "StackMultiplier = 3"));
-        WaitFor(() => LogLines.Any(l => l.Contains("Config file reloaded.")));
-        Assert.Contains("  Wood: max stack 150 (vanilla 50, type Material)", Console("vqol stack Wood"));
+        WaitFor(() => Console("vqol stack Wood").Contains("  Wood: max stack 150 (vanilla 50, type Material)"));
+        Assert.Contains(LogLines, l => l.Contains("Config file reloaded."));
     }
 
     [Fact]
