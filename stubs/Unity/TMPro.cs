@@ -67,7 +67,7 @@ public class TextMeshProUGUI : TMP_Text
 {
 }
 
-public class TMP_InputField : Selectable
+public class TMP_InputField : Selectable, IPointerClickHandler
 {
     public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
     public class OnChangeEvent : UnityEvent<string> { }
@@ -145,4 +145,10 @@ public class TMP_InputField : Selectable
     }
 
     private void OnDisable() => DeactivateInputField();
+
+    // A click on the field starts editing again, also when it is still the selected object.
+    public virtual void OnPointerClick(PointerEventData eventData)
+    {
+        if (eventData.button == PointerEventData.InputButton.Left) ActivateInputField();
+    }
 }

@@ -41,9 +41,7 @@ public class Menu : MonoBehaviour
         m_settingsButton.onClick.AddListener(OnSettings);
         GuiBuild.Button("Logout", m_menuEntries, "$menu_logout");
         GuiBuild.Button("Exit", m_menuEntries, "$menu_exit");
-        var templates = GuiBuild.Rect("Templates", transform).gameObject;
-        templates.SetActive(false);
-        m_settingsPrefab = SettingsPrefab.Build(templates.transform);
+        m_settingsPrefab = SettingsPrefab.Asset();
         m_rebuildLayout = true;
     }
 
@@ -102,6 +100,17 @@ public class Menu : MonoBehaviour
 // The game's Settings prefab in its plainest form: the pieces the settings window reads its look from.
 internal static class SettingsPrefab
 {
+    public static GameObject s_asset;
+
+    // A prefab is an asset: built once, outside any world (an inactive root), so it outlives every menu.
+    internal static GameObject Asset()
+    {
+        if (s_asset != null) return s_asset;
+        var templates = GuiBuild.Rect("Templates", null).gameObject;
+        templates.SetActive(false);
+        return s_asset = Build(templates.transform);
+    }
+
     internal static GameObject Build(Transform parent)
     {
         var root = GuiBuild.Rect("Settings", parent);

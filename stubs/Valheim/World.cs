@@ -301,6 +301,21 @@ public class PlayerProfile
 
     public string GetName() => m_playerName;
     public long GetPlayerID() => m_playerID;
+
+    // The character between sessions: what Player.Save wrote when the player left.
+    public byte[] m_playerData;
+
+    public void SavePlayerData(Player player)
+    {
+        var pkg = new ZPackage();
+        player.Save(pkg);
+        m_playerData = pkg.GetArray();
+    }
+
+    public void LoadPlayerData(Player player)
+    {
+        if (m_playerData != null) player.Load(new ZPackage(m_playerData));
+    }
 }
 
 public class Game : MonoBehaviour
@@ -334,6 +349,12 @@ public class Game : MonoBehaviour
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
+    // Leaving the world saves the character into the profile.
+    public void SavePlayerProfile(bool setLogoutPoint)
+    {
+        if (Player.m_localPlayer) m_playerProfile.SavePlayerData(Player.m_localPlayer);
+    }
+
     // The local player at pos, with its controller and the camera; it becomes Player.m_localPlayer.
     public Player SpawnPlayer(Vector3 pos)
     {
@@ -346,6 +367,7 @@ public class Game : MonoBehaviour
         player.m_playerName = m_playerProfile.GetName();
         player.m_playerID = m_playerProfile.GetPlayerID();
         go.SetActive(true);
+        m_playerProfile.LoadPlayerData(player);
         player.SetLocalPlayer();
         if (GameCamera.instance == null) new GameObject("GameCamera").AddComponent<GameCamera>();
         return player;
@@ -449,6 +471,10 @@ public class Localization
         m_words["msg_stackall_none"] = "Nothing to stack";
         m_words["msg_donthaveany"] = "You don't have any";
         m_words["msg_outof"] = "Out of";
+        // The controls page's labels (Settings prefab).
+        foreach (var (key, word) in new[] { ("move_forward", "Move forward"), ("move_back", "Move back"), ("move_left", "Move left"),
+            ("move_right", "Move right"), ("jump", "Jump"), ("crouch", "Crouch"), ("use", "Use"), ("inventory", "Inventory"), ("map", "Map") })
+            m_words["settings_" + key] = word;
     }
 
     public void AddWord(string key, string value) => m_words[key] = value;

@@ -264,7 +264,7 @@ namespace VikingQoL.Modules.SettingsUI
         {
             UnityEngine.UI.Button auto = UiKit.Button(Slot(area, "Auto", 0, new Vector2(58, 30)), "Auto", 14,
                 () => SettingsWindow.Write(Entry, "auto"));
-            _autoLabel = auto.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+            _autoLabel = auto.GetComponentInChildren<TMPro.TextMeshProUGUI>(true);
 
             for (int i = 0; i < Palette.Entries.Length; i++)
             {

@@ -371,7 +371,7 @@ namespace VikingQoL.Modules.SettingsUI {
         }
 
         private static void ArrowLabel(Button button, string arrow) {
-            TMP_Text text = button.GetComponentInChildren<TMP_Text>();
+            TMP_Text text = button.GetComponentInChildren<TMP_Text>(true);
             text.font = _sans;
             if (_sansOutline != null) text.fontSharedMaterial = _sansOutline;
             text.fontSize = 22f;
