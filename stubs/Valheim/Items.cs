@@ -274,6 +274,7 @@ public class ObjectDB : MonoBehaviour
                 {
                     m_name = def.Token, m_description = def.Token + "_description", m_itemType = def.Type,
                     m_maxStackSize = def.MaxStack, m_maxQuality = def.MaxQuality, m_weight = def.Weight, m_ammoType = def.AmmoType,
+                    m_icons = new[] { new Sprite { name = def.Prefab } },
                 },
             };
             drops[def.Prefab] = drop;
@@ -296,6 +297,7 @@ public class ObjectDB : MonoBehaviour
             piece.m_comfortGroup = def.Group;
             piece.m_resources = Cost(def.Cost);
             if (def.Station != null) piece.m_craftingStation = stations[def.Station];
+            if (def.Group == Piece.ComfortGroup.Fire) go.AddComponent<Fireplace>();
             if (def.IsStation)
             {
                 var station = go.AddComponent<CraftingStation>();
