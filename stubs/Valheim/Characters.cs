@@ -5,6 +5,7 @@
 //   or: go.AddComponent<Player>() then player.SetLocalPlayer()   (the inventory, 8 x 4, is made in Awake)
 //   player.m_hovering = go                    what the crosshair points at; "Use" (ZInput) or Interact(go, hold, alt) uses it
 //   player.EquipItem(item)                    an item with m_buildPieces (the Hammer) puts the player in place mode
+//   player.GetBuildPieces().m_selectedPiece = i   the piece chosen in the build menu; the Hud shows its costs
 //   player.PlacePiece(prefab, pos, rot)       builds like the game: range, requirements, SetCreator, ConsumeResources
 //   player.SetCraftingStation(station)        the station the crafting panel uses (also set by using a CraftingStation)
 //   player.Damage(amount)                     takes damage (runs OnDamaged)
@@ -17,9 +18,12 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss }
+
     public static readonly List<Character> s_characters = new List<Character>();
 
     public string m_name = "";
+    public Faction m_faction = Faction.ForestMonsters;
     public float m_health = 25f;
     public float m_maxHealth = 25f;
     [NonSerialized] public ZNetView m_nview;
@@ -34,6 +38,9 @@ public class Character : MonoBehaviour
 
     public virtual void OnDestroy() => s_characters.Remove(this);
 
+    public static List<Character> GetAllCharacters() => s_characters;
+    public Faction GetFaction() => m_faction;
+    public virtual bool IsPlayer() => false;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public bool IsDead() => m_health <= 0f;
     public SEMan GetSEMan() => m_seman;
@@ -120,6 +127,7 @@ public class Player : Humanoid
     [NonSerialized] public CraftingStation m_currentStation;
     [NonSerialized] public HashSet<string> m_knownMaterial = new HashSet<string>();
     [NonSerialized] public List<ItemDrop.ItemData> m_equipQueue = new List<ItemDrop.ItemData>();
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public bool m_noPlacementCost;
 
     // State the game sets from animation, ships and AI; the host sets it here.
@@ -157,6 +165,7 @@ public class Player : Humanoid
     }
 
     public void SetLocalPlayer() => m_localPlayer = this;
+    public override bool IsPlayer() => true;
 
     public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
     {
@@ -204,12 +213,32 @@ public class Player : Humanoid
     public string GetPlayerName() => m_playerName;
     public long GetPlayerID() => m_playerID;
 
+    // The character's save (kept by PlayerProfile): inventory, then int n + n x (string key, string value) custom data.
+    public void Save(ZPackage pkg)
+    {
+        m_inventory.Save(pkg);
+        pkg.Write(m_customData.Count);
+        foreach (var kv in m_customData)
+        {
+            pkg.Write(kv.Key);
+            pkg.Write(kv.Value);
+        }
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        m_inventory.Load(pkg);
+        m_customData.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--) m_customData[pkg.ReadString()] = pkg.ReadString();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) =>
         MessageHud.ShowMessage(type, msg, amount, icon);
 
     public bool InPlaceMode() => m_rightItem != null && m_rightItem.m_shared.m_buildPieces != null;
     public PieceTable GetBuildPieces() => InPlaceMode() ? m_rightItem.m_shared.m_buildPieces : null;
+    public Piece GetSelectedPiece() => InPlaceMode() ? GetBuildPieces().GetSelectedPiece() : null;
     public GameObject GetHoverObject() => m_hovering;
     public Piece GetHoveringPiece() => InPlaceMode() && m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
 
