@@ -28,6 +28,7 @@ public class Hud : MonoBehaviour
     public GameObject m_buildHud;
     public GameObject m_pieceSelectionWindow;
     public GameObject m_radialMenu;
+    public GameObject[] m_requirementItems;
     public bool m_userHidden;
 
     public void Awake()
@@ -42,6 +43,18 @@ public class Hud : MonoBehaviour
         m_buildHud = GuiBuild.Rect("BuildHud", m_rootObject.transform).gameObject;
         m_pieceSelectionWindow = GuiBuild.Rect("PieceSelection", m_buildHud.transform).gameObject;
         m_pieceSelectionWindow.SetActive(false);
+        // The selected piece's cost boxes, laid out like the crafting panel's.
+        m_requirementItems = new GameObject[4];
+        for (int i = 0; i < m_requirementItems.Length; i++)
+        {
+            RectTransform req = InventoryGui.Panel("req" + i, m_buildHud.transform, new Vector2(-90f + i * 60f, -300f), new Vector2(56f, 72f));
+            req.gameObject.AddComponent<UITooltip>();
+            GuiBuild.Rect("res_icon", req).gameObject.AddComponent<Image>();
+            GuiBuild.Text("res_name", req, "");
+            GuiBuild.Text("res_amount", req, "");
+            req.gameObject.SetActive(false);
+            m_requirementItems[i] = req.gameObject;
+        }
         m_radialMenu = GuiBuild.Rect("Radial", m_rootObject.transform).gameObject;
         m_radialMenu.SetActive(false);
     }
@@ -55,6 +68,18 @@ public class Hud : MonoBehaviour
     {
         if (m_rootObject.activeSelf == m_userHidden) m_rootObject.SetActive(!m_userHidden);
         UpdateCrosshair(Player.m_localPlayer, 0f);
+        UpdateBuild(Player.m_localPlayer);
+    }
+
+    // With the hammer out: the selected piece's costs, each box set up as the crafting panel's are.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateBuild(Player player)
+    {
+        Piece piece = player != null ? player.GetSelectedPiece() : null;
+        for (int i = 0; i < m_requirementItems.Length; i++)
+            if (piece == null || i >= piece.m_resources.Length
+                || !InventoryGui.SetupRequirement(m_requirementItems[i].transform, piece.m_resources[i], player, false, 0, 1))
+                m_requirementItems[i].SetActive(false);
     }
 
     // The hover text of what the player points at.

@@ -514,7 +514,13 @@ public class InventoryGui : MonoBehaviour
             return;
         }
         bool free = player.NoCostCheat() || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost));
-        if (!free)
+        if (!free && m_craftRecipe.m_requireOnlyOneIngredient)
+        {
+            // Only the first ingredient there is enough of is spent.
+            ItemDrop.ItemData first = player.GetFirstRequiredItem(inventory, m_craftRecipe, quality, out int amount, times);
+            if (first != null) inventory.RemoveItem(first.m_shared.m_name, amount, -1, true);
+        }
+        else if (!free)
             foreach (Piece.Requirement req in m_craftRecipe.m_resources ?? new Piece.Requirement[0])
                 if (Counts(player, req))
                     inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.GetAmount(quality) * times, -1, true);

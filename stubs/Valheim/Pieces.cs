@@ -70,6 +70,10 @@ public class Piece : MonoBehaviour
 public class PieceTable
 {
     public List<GameObject> m_pieces = new List<GameObject>();
+    public int m_selectedPiece; // the piece chosen in the build menu
+
+    public Piece GetSelectedPiece() =>
+        m_selectedPiece >= 0 && m_selectedPiece < m_pieces.Count && m_pieces[m_selectedPiece] ? m_pieces[m_selectedPiece].GetComponent<Piece>() : null;
 }
 
 public class CraftingStation : MonoBehaviour, Interactable
