@@ -167,9 +167,10 @@ public class Minimap : MonoBehaviour
     public void UpdatePlayerPins(float dt)
     {
         m_tempPlayerInfo.Clear();
+        ZDOID own = Player.m_localPlayer != null ? Player.m_localPlayer.GetZDOID() : ZDOID.None;
         if (ZNet.instance != null)
             foreach (ZNet.PlayerInfo info in ZNet.instance.GetPlayerList())
-                if (info.m_characterID.UserID != ZNet.GetUID()) m_tempPlayerInfo.Add(info);
+                if (info.m_characterID != own) m_tempPlayerInfo.Add(info);
 
         while (m_playerPins.Count > m_tempPlayerInfo.Count)
         {
@@ -200,6 +201,7 @@ public class Minimap : MonoBehaviour
     }
 
     // Redraws the pins on both maps, leaving out the hidden icon types.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePins()
     {
         foreach (PinData pin in m_pins)
@@ -263,6 +265,7 @@ public class Minimap : MonoBehaviour
         else ShowPing(point, Player.m_localPlayer ? Player.m_localPlayer.GetPlayerName() : "");
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowPing(Vector3 point, string name)
     {
         PinData pin = AddPin(point, PinType.Ping, name, false, false);

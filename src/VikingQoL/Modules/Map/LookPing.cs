@@ -36,6 +36,60 @@ namespace VikingQoL.Modules.Map
             return true;
         }
 
-        internal static void Tick() { }
+        private const float Reach = 1000f;
+        private const float Step = 1f;
+
+        // Our pings on their way through the game's ping RPC; each gets our duration when it arrives.
+        private static readonly List<Vector3> Sent = new List<Vector3>();
+
+        internal static void Tick()
+        {
+            Player player = Player.m_localPlayer;
+            // The key may be middle mouse, which the hammer uses to remove pieces: not while building,
+            // nor while a menu, the inventory, the map, chat or the console takes the input.
+            if (player == null || !MapConfig.LookPingEnabled.Value || !MapConfig.LookPingKey.Value.IsDown()
+                || !player.TakeInput() || player.InPlaceMode() || Chat.instance == null)
+                return;
+
+            Camera cam = Utils.GetMainCamera();
+            if (cam == null || !TryGetLookPoint(cam.transform.position, cam.transform.forward, out Vector3 point))
+                return;
+            Sent.Add(point);
+            Chat.instance.SendPing(point);
+        }
+
+        // Where the view ray meets the ground; nothing when it looks at the sky.
+        private static bool TryGetLookPoint(Vector3 from, Vector3 dir, out Vector3 point)
+        {
+            point = from;
+            if (ZoneSystem.instance == null)
+                return false;
+            Vector3 last = from;
+            for (float d = Step; d <= Reach; d += Step)
+            {
+                Vector3 p = from + dir * d;
+                if (ZoneSystem.instance.GetGroundHeight(p, out float ground) && p.y <= ground)
+                {
+                    // Between the last step above the ground and this one below it.
+                    float above = last.y - ground, below = ground - p.y;
+                    point = last + (p - last) * (above / Mathf.Max(above + below, 0.0001f));
+                    point.y = ground;
+                    return true;
+                }
+                last = p;
+            }
+            return false;
+        }
+
+        // A ping we sent lasts as long as the server says.
+        [HarmonyPatch(typeof(Minimap), nameof(Minimap.ShowPing)), HarmonyPostfix]
+        private static void ShowPing(Minimap __instance, Vector3 point)
+        {
+            if (!Sent.Remove(point))
+                return;
+            Minimap.PinData pin = __instance.m_pins.FindLast(p => p.m_type == Minimap.PinType.Ping && p.m_pos == point);
+            if (pin != null)
+                pin.m_removeTime = Time.time + MapConfig.LookPingDuration.Value;
+        }
     }
 }
