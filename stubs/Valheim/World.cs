@@ -3,6 +3,8 @@
 // Host API: after ZNet.StartServer/StartClient (Net.cs), Game.Start(playerName) makes the world objects
 // (Game, ZoneSystem, EnvMan, ObjectDB unless one exists, WorldGenerator); game.SpawnPlayer(pos) makes the
 // local player (Characters.cs). Destroying Game.instance.gameObject ends them.
+// Game.instance.SavePlayerProfile(true) keeps the local character (Player.Save) in the profile; the next
+// SpawnPlayer loads it back (leaving and joining again).
 //
 // ZDO.Serialize (the "ZDOData" body after the id): long owner, int prefab, Vector3 position,
 //   int count, then per value int hash, byte type (0 int, 1 float, 2 long, 3 string, 4 Vector3, 5 byte[], 6 ZDOID),

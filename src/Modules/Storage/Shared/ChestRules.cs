@@ -28,7 +28,7 @@ internal static class ChestRules
         => Valid(chest) && (chest.GetComponentInParent<Ship>() != null || chest.GetComponentInParent<Vagon>() != null);
 
     // Graves stay vanilla.
-    private static bool IsGrave(Container chest) => chest.GetComponent<TombStone>() != null;
+    internal static bool IsGrave(Container chest) => chest.GetComponent<TombStone>() != null;
 
     private static bool Valid(Container chest) => chest && chest.m_nview != null && chest.m_nview.IsValid();
 

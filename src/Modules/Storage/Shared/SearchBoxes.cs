@@ -49,7 +49,7 @@ internal static class SearchBoxes
     // One-time construction. False if that fails (boxes quietly skipped).
     private static bool Build(InventoryGui gui)
     {
-        if (_built) return _chestBox != null;
+        if (_built && _chestBox != null) return true; // a new world's inventory screen builds them again
         if (_failed || Menu.instance == null || !UiKit.Init(Menu.instance.m_settingsPrefab)) return false;
         _built = true;
         try
