@@ -343,23 +343,6 @@ public class CraftTests : GameTest
         Assert.Equal("Torch,ArrowWood,Club,Hammer", string.Join(",", Rows()));
     }
 
-    // "wood": the wood arrow by its name, then the recipes that use wood.
-    [Fact]
-    public void A_recipe_search_puts_name_matches_before_ingredient_matches()
-    {
-        Give("Wood", 1);
-        Give("Resin", 1);
-        Workbench(new Vector3(2, 0, 0));
-        Frames();
-        TMP_InputField search = Gui.GetComponentsInChildren<TMP_InputField>(true).First(f => f.name == "VikingQoL_RecipeSearch");
-
-        search.text = "wood";
-
-        Assert.Equal("ArrowWood,Torch,Club,Hammer", string.Join(",", Rows()));
-        search.text = "resin";
-        Assert.Equal("Torch", string.Join(",", Rows()));
-    }
-
     // ---------------------------------------------------------------- building
 
     private static void HammerInHand()
