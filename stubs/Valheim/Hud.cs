@@ -82,11 +82,11 @@ public class Hud : MonoBehaviour
                 m_requirementItems[i].SetActive(false);
     }
 
-    // The hover text of what the player points at.
+    // The hover text of what the player points at; building shows none.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCrosshair(Player player, float bowDrawPercentage)
     {
-        GameObject hover = player != null ? player.GetHoverObject() : null;
+        GameObject hover = player != null && !player.InPlaceMode() ? player.GetHoverObject() : null;
         Hoverable hoverable = hover ? hover.GetComponentInParent<Hoverable>() : null;
         string text = hoverable != null ? hoverable.GetHoverText() : "";
         m_hoverName.text = text ?? "";

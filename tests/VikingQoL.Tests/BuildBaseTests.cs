@@ -296,8 +296,18 @@ public class BuildBaseTests : GameTest
     [InlineData("bench", "<color=#FF6B6B>doesn't add: Bench (<color=#A8E07A>+2</color>) counts instead")]
     [InlineData("twin", "<color=#FF6B6B>doesn't add: you already have another Stool")]
     [InlineData("off", null)]
+    [InlineData("unlit", "<color=#FFB347>gives nothing right now (a fire must burn, a hot tub must be warm)")]
     public void Hammer_hover_tells_whether_furniture_counts(string setup, string note)
     {
+        if (setup == "unlit")
+        {
+            Roof();
+            GameObject fire = Build("fire_pit", new Vector3(3f, 0f, 0f));
+            fire.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 0f);
+            Hammer();
+            Assert.Equal("Campfire\n<color=#C0C0C0>Comfort <color=#A8E07A>+1</color> (Fire): " + note + "</color></color>", Hover(fire));
+            return;
+        }
         if (setup != "roofless") Roof();
         if (setup == "bench") Furniture("Bench", Piece.ComfortGroup.Chair, 2, new Vector3(-3f, 0f, 0f));
         if (setup == "twin") Build("piece_chair", new Vector3(-3f, 0f, 0f));
@@ -320,6 +330,7 @@ public class BuildBaseTests : GameTest
         Set(BaseConfig.FireRangePercent, 200);
         Assert.True(Me.PlacePiece(Prefab("fire_pit"), new Vector3(5f, 0f, 0f), Quaternion.identity));
         GameObject fire = Object.FindObjectsByType<Fireplace>(FindObjectsSortMode.None).Single().gameObject;
+        Me.UnequipItem(Me.GetRightItem());
         Frames(2);
         Assert.True(Resting); // 5 m from a 3 m fire: warm only through the scaled zone
         Assert.Contains("\n<color=#C0C0C0>Warmth: 6 m</color>", Hover(fire));
