@@ -15,8 +15,6 @@ public class ManualLogSource
     public void LogInfo(object data) => Write("Info", data);
     public void LogWarning(object data) => Write("Warning", data);
     public void LogError(object data) => Write("Error", data);
-    public void LogDebug(object data) => Write("Debug", data);
-    public void LogMessage(object data) => Write("Message", data);
 
     private void Write(string level, object data)
     {

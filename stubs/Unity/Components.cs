@@ -26,7 +26,6 @@ public class Material : Object
 
 public class Camera : Behaviour
 {
-    public float fieldOfView = 60f;
     public float nearClipPlane = 0.3f;
 
     // The first enabled camera on an active GameObject.
@@ -38,16 +37,6 @@ public class Camera : Behaviour
                 if (c is Camera cam && !cam._destroyed && cam.isActiveAndEnabled) return cam;
             return null;
         }
-    }
-
-    // Perspective projection: pixels from the bottom-left, z = depth in front of the camera.
-    public Vector3 WorldToScreenPoint(Vector3 position)
-    {
-        Vector3 v = transform.InverseTransformDirection(position - transform.position);
-        float depth = v.z, t = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-        float d = Mathf.Abs(depth) < 1e-6f ? 1e-6f : depth;
-        float aspect = (float)Screen.width / Screen.height;
-        return new Vector3(Screen.width * 0.5f * (1f + v.x / (d * t * aspect)), Screen.height * 0.5f * (1f + v.y / (d * t)), depth);
     }
 }
 

@@ -84,16 +84,11 @@ public static class Input
     public static bool GetKey(KeyCode key) => Held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
     public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-    public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
     public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-    public static bool anyKey => Held.Count > 0;
-    public static bool anyKeyDown => Down.Count > 0;
 
     public static void Press(KeyCode key) { Held.Add(key); Down.Add(key); Up.Remove(key); }
     public static void Release(KeyCode key) { if (Held.Remove(key)) Up.Add(key); }
     public static void SetMousePosition(Vector3 position) => mousePosition = position;
-    public static void SetScroll(Vector2 delta) => mouseScrollDelta = delta;
 
     internal static void EndFrame() { Down.Clear(); Up.Clear(); mouseScrollDelta = Vector2.zero; }
     internal static void Reset() { Held.Clear(); EndFrame(); mousePosition = Vector3.zero; }

@@ -11,7 +11,6 @@ public abstract class UnityEventBase
     // A new event of the same type carrying the same listeners (Instantiate).
     internal abstract UnityEventBase Copy();
     public abstract void RemoveAllListeners();
-    public int GetPersistentEventCount() => 0;
 }
 
 public class UnityEvent : UnityEventBase

@@ -131,13 +131,11 @@ public struct Color : IEquatable<Color>
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new(1, 1, 1);
-    public static Color black => new(0, 0, 0);
     public static Color clear => new(0, 0, 0, 0);
     public static Color red => new(1, 0, 0);
     public static Color green => new(0, 1, 0);
     public static Color blue => new(0, 0, 1);
     public static Color yellow => new(1, 0.92156863f, 0.015686275f);
-    public static Color gray => new(0.5f, 0.5f, 0.5f);
     public static Color Lerp(Color x, Color y, float t) => x + (y - x) * Mathf.Clamp01(t);
     public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
     public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
@@ -170,7 +168,6 @@ public static class ColorUtility
 
     private static string Byte(float f) => Mathf.RoundToInt(Mathf.Clamp01(f) * 255f).ToString("X2");
     public static string ToHtmlStringRGB(Color c) => Byte(c.r) + Byte(c.g) + Byte(c.b);
-    public static string ToHtmlStringRGBA(Color c) => ToHtmlStringRGB(c) + Byte(c.a);
 }
 
 public struct Rect

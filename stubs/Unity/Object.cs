@@ -24,7 +24,6 @@ public class Object
         set { if (this is Component c && c._go != null) c._go._name = value; else _name = value; }
     }
 
-    public int GetInstanceID() => _id;
     public override int GetHashCode() => _id;
     public override bool Equals(object other) =>
         other is Object o ? ReferenceEquals(this, o) || (!this && !o) : other is null && !this;

@@ -14,7 +14,6 @@ public class Transform : Component, IEnumerable
     internal Vector3 _localScale = Vector3.one;
 
     public Transform parent { get => _parent; set => SetParent(value, true); }
-    public int childCount => _children.Count;
     public Transform GetChild(int index) => _children[index];
 
     // A direct child by name, or a "a/b" path; null when missing.
@@ -63,7 +62,6 @@ public class Transform : Component, IEnumerable
         list.Remove(this);
         list.Insert(Mathf.Clamp(index, 0, list.Count), this);
     }
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
     public virtual Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
@@ -97,7 +95,6 @@ public class Transform : Component, IEnumerable
         l = Quaternion.Inverse(_localRotation) * l;
         return new Vector3(Div(l.x, _localScale.x), Div(l.y, _localScale.y), Div(l.z, _localScale.z));
     }
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
     internal static float Div(float a, float b) => b == 0f ? 0f : a / b;
 }

@@ -31,7 +31,7 @@ public class Image : MaskableGraphic
 
 public struct SpriteState
 {
-    public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite;
+    public Sprite highlightedSprite, pressedSprite, selectedSprite;
 }
 
 public struct Navigation

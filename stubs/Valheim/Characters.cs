@@ -495,7 +495,6 @@ public class StatusEffect
 public class SEMan
 {
     public static readonly int s_statusEffectResting = "Resting".GetStableHashCode();
-    public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
 
     public Character m_character;
     public readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
@@ -647,7 +646,6 @@ public class Procreation : MonoBehaviour
     [NonSerialized] public ZNetView m_nview;
 
     public void Awake() => m_nview = GetComponent<ZNetView>();
-    public bool IsPregnant() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_pregnant, 0L) != 0L;
 }
 
 public class Growup : MonoBehaviour

@@ -51,8 +51,6 @@ public class ZInput
         Setbutton("Console", KeyCode.F5);
     }
 
-    public static void Initialize() => instance = new ZInput();
-
     public void Setbutton(string name, KeyCode key) => m_buttons[name] = new ButtonDef(name, key);
 
     public ButtonDef GetButtonDef(string name) => m_buttons.TryGetValue(name, out ButtonDef def) ? def : null;

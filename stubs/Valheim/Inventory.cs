@@ -37,7 +37,6 @@ public class Inventory
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public bool ContainsItemByName(string name) => m_inventory.Exists(i => i.m_shared.m_name == name);
     public bool InBounds(int x, int y) => x >= 0 && y >= 0 && x < m_width && y < m_height;
@@ -55,14 +54,6 @@ public class Inventory
 
     public ItemDrop.ItemData FindFreeStackItem(ItemDrop.ItemData like) =>
         m_inventory.Find(i => i != like && CanStack(i, like) && i.m_stack < i.m_shared.m_maxStackSize);
-
-    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
-    {
-        if (stack < 0) stack = item.m_stack;
-        if (HaveEmptySlot()) return true;
-        int room = m_inventory.Where(i => CanStack(i, item)).Sum(i => Math.Max(0, i.m_shared.m_maxStackSize - i.m_stack));
-        return room >= stack;
-    }
 
     // Fills matching stacks first, then puts the rest (this item) in an empty slot. If that fails,
     // returns false and item.m_stack is what was left over.

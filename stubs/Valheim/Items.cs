@@ -110,7 +110,6 @@ public class ItemDrop : MonoBehaviour
             public int m_maxQuality = 1;
             public float m_weight = 1f;
             public bool m_questItem;
-            public bool m_teleportable = true;
             public string m_ammoType = "";
             public Sprite[] m_icons = Array.Empty<Sprite>();
             public PieceTable m_buildPieces;
@@ -131,11 +130,9 @@ public class Recipe
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = Array.Empty<Piece.Requirement>();
     public bool m_requireOnlyOneIngredient;
 
-    public int GetRequiredStationLevel(int quality) => Math.Max(1, m_minStationLevel) + quality - 1;
 }
 
 public class ObjectDB : MonoBehaviour
@@ -240,9 +237,6 @@ public class ObjectDB : MonoBehaviour
 
     public GameObject GetItemPrefab(string name) => name == null ? null : GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out var go) && go != null ? go : null;
-
-    public Recipe GetRecipe(ItemDrop.ItemData item) =>
-        m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 
     public ItemDrop.ItemData CreateItem(string prefabName, int stack = 1)
     {

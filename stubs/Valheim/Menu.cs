@@ -194,7 +194,6 @@ public class UITooltip : MonoBehaviour
 public class UIGamePad : MonoBehaviour
 {
     public GameObject m_hint;
-    public string m_zinputKey = "";
 }
 
 // Translates the text on its object whenever it is enabled.

@@ -60,7 +60,6 @@ public class Minimap : MonoBehaviour
     public bool m_pinUpdateRequired;
 
     public Vector3 m_mapCenter;
-    public float m_smallZoom = 0.5f;   // world metres per map pixel, minimap
     public float m_largeZoom = 2f;     // world metres per screen pixel, large map
     public float m_removeRadius = 20f; // screen pixels
     public float m_exploreRadius = 100f;

@@ -84,8 +84,6 @@ public class ZPackage
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public byte[] GetArray() => m_stream.ToArray();
-    public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
     public int Size() => (int)m_stream.Length;
     public void Clear() { m_stream.SetLength(0); m_stream.Position = 0; }
 
@@ -238,7 +236,6 @@ public class ZNetPeer
         m_playerName = playerName;
     }
 
-    public bool IsReady() => m_uid != 0 && m_rpc != null && m_rpc.IsConnected();
 }
 
 public class ZNet : MonoBehaviour
@@ -258,7 +255,6 @@ public class ZNet : MonoBehaviour
     public static ConnectionStatus m_connectionStatus;
 
     public bool m_isServer = true;
-    public bool m_dedicated;
     public bool m_openServer;
     public long m_uid = 1;
     public double m_netTime = 900.0; // seconds; the world starts half a day in (EnvMan.m_dayLengthSec 1800)
@@ -270,7 +266,6 @@ public class ZNet : MonoBehaviour
         go.SetActive(false);
         var net = go.AddComponent<ZNet>();
         net.m_isServer = true;
-        net.m_dedicated = dedicated;
         net.m_openServer = dedicated;
         net.m_uid = uid;
         go.SetActive(true);
@@ -340,7 +335,6 @@ public class ZNet : MonoBehaviour
     public static ConnectionStatus GetConnectionStatus() => m_connectionStatus;
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => m_dedicated;
     public static bool IsSinglePlayer => instance != null && instance.m_isServer && !instance.m_openServer;
     public static long GetUID() => s_uid;
 

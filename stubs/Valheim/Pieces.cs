@@ -14,7 +14,6 @@ public class Piece : MonoBehaviour
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
         public bool m_upgraderResource;
 
         // Level 0/1: the build or first-craft cost; higher levels: the upgrade cost per level.

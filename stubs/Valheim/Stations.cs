@@ -624,7 +624,6 @@ public class Turret : MonoBehaviour, Hoverable, Interactable
     public class AmmoType
     {
         public ItemDrop m_ammo;
-        public GameObject m_visual;
     }
 
     public string m_name = "$piece_turret";

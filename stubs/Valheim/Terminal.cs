@@ -157,7 +157,6 @@ public class Chat : Terminal
 
     public GameObject m_worldTextBase;
     public ZRoutedRpc m_pingRpc;
-    public float m_hideDelay = 10f;
 
     public override void Awake()
     {

@@ -113,8 +113,6 @@ public class ZDO
         OwnerRevision++;
     }
 
-    public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 position) => m_position = position;
 
@@ -246,7 +244,6 @@ public class ZDOMan
         instance = this;
     }
 
-    public long GetSessionID() => m_sessionID;
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
@@ -419,7 +416,6 @@ public class EnvMan : MonoBehaviour
 
     public double Now() => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0;
     public int GetDay() => (int)(Now() / m_dayLengthSec);
-    public float GetDayFraction() => (float)(Now() % m_dayLengthSec / m_dayLengthSec);
 }
 
 public static class Utils
@@ -479,7 +475,6 @@ public class Localization
             m_words["settings_" + key] = word;
     }
 
-    public void AddWord(string key, string value) => m_words[key] = value;
 
     public string Localize(string text)
     {

@@ -30,7 +30,6 @@ public abstract class ConfigEntryBase
     }
 
     public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
-    public void SetSerializedValue(string value) => BoxedValue = TomlTypeConverter.ConvertToValue(value, SettingType);
 
     protected abstract object Get();
     protected abstract void Store(object value);

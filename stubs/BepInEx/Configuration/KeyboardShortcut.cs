@@ -25,7 +25,6 @@ public readonly struct KeyboardShortcut : IEquatable<KeyboardShortcut>
     // The main key went down this frame while every modifier is held.
     public bool IsDown() => MainKey != KeyCode.None && UnityInput.Current.GetKeyDown(MainKey) && ModifiersHeld();
     public bool IsPressed() => MainKey != KeyCode.None && UnityInput.Current.GetKey(MainKey) && ModifiersHeld();
-    public bool IsUp() => MainKey != KeyCode.None && UnityInput.Current.GetKeyUp(MainKey) && ModifiersHeld();
 
     private bool ModifiersHeld() => Modifiers.All(UnityInput.Current.GetKey);
 
