@@ -171,13 +171,6 @@ public class ChestTests : GameTest
         Frames(2);
     }
 
-    private static string Hover(Container chest)
-    {
-        Me.m_hovering = chest.gameObject;
-        Frames();
-        return Hud.instance.m_hoverName.text;
-    }
-
     private static Container Kind(string kind)
     {
         Container chest = Chest(At, kind != "world");

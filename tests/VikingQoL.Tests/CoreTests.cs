@@ -220,19 +220,6 @@ public class CoreTests : GameTest
 
     private static ZRpc PeerRpc(long uid) => ZNet.instance.GetPeer(uid).m_rpc;
 
-    // Leaves the single-player world and joins a server played here; returns the server's end.
-    private static ZRpc JoinAsClient()
-    {
-        Host.StopWorld();
-        ZRpc.CreatePair(out ZRpc client, out ZRpc server);
-        var sent = new List<string>();
-        server.Register<string>("VikingQoL_Version", (_, v) => sent.Add(v));
-        Host.StartWorld(false, client);
-        Frames(2);
-        Assert.Equal(new[] { "1.4.0" }, sent); // the client announces its version
-        return server;
-    }
-
     private static void WaitFor(Func<bool> done)
     {
         for (var clock = Stopwatch.StartNew(); !done() && clock.Elapsed.TotalSeconds < 10;)

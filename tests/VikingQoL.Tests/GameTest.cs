@@ -101,6 +101,27 @@ public abstract class GameTest : IDisposable
         return item;
     }
 
+    // What the HUD shows while the crosshair is on target.
+    protected static string Hover(Component target)
+    {
+        Me.m_hovering = target.gameObject;
+        Frames();
+        return Hud.instance.m_hoverName.text;
+    }
+
+    // Leaves the single-player world and joins a server played here; returns the server's end.
+    protected static ZRpc JoinAsClient()
+    {
+        Host.StopWorld();
+        ZRpc.CreatePair(out ZRpc client, out ZRpc server);
+        var sent = new List<string>();
+        server.Register<string>("VikingQoL_Version", (_, v) => sent.Add(v));
+        Host.StartWorld(false, client);
+        Frames(2);
+        Assert.Equal(new[] { "1.4.0" }, sent); // the client announces its version
+        return server;
+    }
+
     // A wooden chest at pos: a piece the local player built, or one the world put there.
     protected static Container Chest(Vector3 pos, bool built = true, params (string, int)[] contents)
     {

@@ -468,14 +468,4 @@ public class SettingsTests : GameTest
         field.text = text;
         PressKey(KeyCode.Return);
     }
-
-    // Leaves the single-player world and joins a server played here; returns the server's end.
-    private static ZRpc JoinAsClient()
-    {
-        Host.StopWorld();
-        ZRpc.CreatePair(out ZRpc client, out ZRpc server);
-        Host.StartWorld(false, client);
-        Frames(2);
-        return server;
-    }
 }

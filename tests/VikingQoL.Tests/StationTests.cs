@@ -60,13 +60,6 @@ public class StationTests : GameTest
     }
 
     // What the crosshair shows for the object, as the HUD reads it each frame.
-    private static string Hover(Component target)
-    {
-        Me.m_hovering = target.gameObject;
-        Frames();
-        return Hud.instance.m_hoverName.text;
-    }
-
     private static void Set<T>(VikingQoL.Core.SyncedEntry<T> entry, T value) => entry.LocalEntry.Value = value;
 
     // ---------------------------------------------------------------- bulk add
