@@ -21,7 +21,7 @@ namespace VikingQoL.Modules.Map
         private static float _next;
 
         // The map is gone: the dots belonged to it.
-        internal static void Forget()
+        private static void Forget()
         {
             Dots.Clear();
             _map = null;
