@@ -57,6 +57,7 @@ public class Hud : MonoBehaviour
         }
         m_radialMenu = GuiBuild.Rect("Radial", m_rootObject.transform).gameObject;
         m_radialMenu.SetActive(false);
+        GuiBuild.Rect("HotKeyBar", m_rootObject.transform).gameObject.AddComponent<HotkeyBar>();
     }
 
     public void OnDestroy()

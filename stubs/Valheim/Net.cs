@@ -171,16 +171,13 @@ public class ZRpc
 
     public bool IsConnected() => !m_closed && m_other != null && !m_other.m_closed;
 
-    // Closes both ends; queued messages are dropped.
+    // Closes both ends; what was sent before still arrives at the other end, as a socket sends it before closing.
     public void Close()
     {
-        foreach (var end in new[] { this, m_other })
-        {
-            if (end == null) continue;
-            end.m_closed = true;
-            end.m_inbox.Clear();
-            s_open.Remove(end);
-        }
+        m_closed = true;
+        m_inbox.Clear();
+        s_open.Remove(this);
+        if (m_other != null) m_other.m_closed = true;
     }
 
     public void Register(string name, Action<ZRpc> f) => m_functions[name] = (rpc, pkg) => f(rpc);
@@ -207,13 +204,14 @@ public class ZRpc
                 var message = rpc.m_inbox.Dequeue();
                 rpc.Deliver(message.Key, message.Value);
             }
+            if (rpc.m_closed) s_open.Remove(rpc); // the other end closed and what it sent before has arrived
         }
         ZRoutedRpc.instance?.PumpLocal();
     }
 
     public void Deliver(string method, byte[] data)
     {
-        if (m_closed || !m_functions.TryGetValue(method, out var handler)) return; // a peer without that handler
+        if (!m_functions.TryGetValue(method, out var handler)) return; // a peer without that handler
         try { handler(this, new ZPackage(data)); }
         catch (Exception e) { System.Console.WriteLine($"[Error  :ZRpc] {method}: {e}"); }
     }

@@ -256,6 +256,7 @@ public class BuildBaseTests : GameTest
         string text = PanelBox.GetComponentInChildren<TMP_Text>(true).text;
         Assert.Equal(8, Me.GetComfortLevel()); // 1 + roof + fire + bed + bench 2 + skull + vase
         Assert.StartsWith("<b>Comfort 8</b><pos=72%><color=#9A9184>20 m</color>\nBase<pos=42%>2\n", text);
+        Assert.Contains("Fire<pos=42%>1/1<pos=56%>Campfire</color>", text);
         Assert.Contains("Bed<pos=42%>1/1<pos=56%>Bed</color>", text);
         Assert.Contains("Rug<pos=42%>0/1<pos=56%>-</color>", text);
         Assert.Contains("Chair<pos=42%>2/2<pos=56%>Bench</color>", text);

@@ -341,6 +341,7 @@ public class ChestTests : GameTest
         Assert.Equal(chest, Summary(box.GetInventory()));
         if (move == "drop outside")
             Assert.Contains(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), d => d.m_itemData.m_stack == 30 && d.name.StartsWith("Wood"));
+        Assert.DoesNotContain(Messages, m => m.Contains("$inventory_full")); // every move here fits
     }
 
     [Fact]

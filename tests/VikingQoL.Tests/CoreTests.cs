@@ -150,6 +150,8 @@ public class CoreTests : GameTest
             (ZRpc modded, ZPackage[] moddedGot) = Connect(10, "Modded");
             (ZRpc plain, ZPackage[] plainGot) = Connect(11, "Plain");
             (ZRpc older, ZPackage[] olderGot) = Connect(12, "Older");
+            string olderHeard = null;
+            older.Register<string>("VikingQoL_Version", (_, v) => olderHeard = v);
             modded.Invoke("VikingQoL_Version", "1.4.0");
             older.Invoke("VikingQoL_Version", "1.3.0");
             Frames(3);
@@ -165,6 +167,7 @@ public class CoreTests : GameTest
             Assert.Null(plainGot[0]);
             Assert.Null(olderGot[0]);
             Assert.Null(ZNet.instance.GetPeer(12L)); // refused
+            Assert.Equal("1.4.0", olderHeard); // after the server's answer, sent before it closed
         }
         finally
         {

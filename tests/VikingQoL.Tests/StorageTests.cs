@@ -85,6 +85,7 @@ public class StorageTests : GameTest
         ItemDrop.ItemData carried = Give("Wood", 10);
         Container chest = Chest(new Vector3(2, 0, 0), true, ("Wood", 10));
         ItemDrop ground = ItemDrop.DropItem(ObjectDB.instance.CreateItem("Wood", 3), 3, Vector3.one, Quaternion.identity);
+        Frames(); // the hotbar draws 10/250
 
         Set(StorageConfig.MaterialMultiplier, 2);
         Frames();
@@ -93,6 +94,7 @@ public class StorageTests : GameTest
         Assert.Equal(100, carried.m_shared.m_maxStackSize);
         Assert.Equal(100, chest.GetInventory().GetItemAt(0, 0).m_shared.m_maxStackSize);
         Assert.Equal(100, ground.m_itemData.m_shared.m_maxStackSize);
+        Assert.Equal("10/100", Hud.instance.GetComponentInChildren<HotkeyBar>().m_elements[0].m_amount);
         Assert.Equal(250, MaxOf("Raspberry"));  // not a material
     }
 

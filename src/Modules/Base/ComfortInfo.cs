@@ -14,6 +14,7 @@ namespace VikingQoL.Modules.Base
 
         internal static readonly Piece.ComfortGroup[] Groups =
         {
+            Piece.ComfortGroup.Fire,
             Piece.ComfortGroup.Campfire, Piece.ComfortGroup.Hearth, Piece.ComfortGroup.Bed, Piece.ComfortGroup.Bonfire,
             Piece.ComfortGroup.Carpet, Piece.ComfortGroup.Chair, Piece.ComfortGroup.Banner, Piece.ComfortGroup.Stone,
             Piece.ComfortGroup.Torch, Piece.ComfortGroup.Brazier, Piece.ComfortGroup.HotTub,

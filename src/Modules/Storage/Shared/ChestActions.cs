@@ -61,7 +61,7 @@ internal static class ChestActions
         ContainerService.Take(chest, new[] { TakeItem.From(item, amount) }, (status, taken) =>
         {
             Report(status);
-            DropAll(taken);
+            DropAll(taken, full: false);
         });
     }
 
@@ -234,7 +234,8 @@ internal static class ChestActions
         ContainerService.Put(chest, items, null, false, (status, leftovers) => DropAll(leftovers));
     }
 
-    private static void DropAll(Inventory items)
+    // Leftovers that didn't fit say the inventory is full; a drop the player asked for says nothing.
+    private static void DropAll(Inventory items, bool full = true)
     {
         Player player = LocalPlayer;
         if (player == null || items.NrOfItems() == 0)
@@ -245,7 +246,10 @@ internal static class ChestActions
         {
             player.DropItem(items, item, item.m_stack);
         }
-        player.Message(MessageHud.MessageType.Center, "$inventory_full");
+        if (full)
+        {
+            player.Message(MessageHud.MessageType.Center, "$inventory_full");
+        }
     }
 
     // A copy is made through the inventory's save format.
