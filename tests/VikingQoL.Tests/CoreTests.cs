@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -120,20 +119,16 @@ public class CoreTests : GameTest
     public void Conflict_check_finds_a_listed_plugin_and_vqol_names_it()
     {
         Assert.Empty(ConflictCheck.Found); // the stand-in's own plug-ins don't conflict
-        const string guid = "someone.clashingmod";
-        var listed = (HashSet<ulong>)typeof(ConflictCheck).GetField("Conflicting", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        ulong print = (ulong)typeof(ConflictCheck).GetMethod("Fingerprint", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { guid });
-        listed.Add(print);
-        Chainloader.PluginInfos[guid] = new PluginInfo(new BepInPlugin(guid, "Clash", "1.0"));
+        const string guid = "com.maxsch.valheim.MultiUserChest"; // on the mod's list
+        Chainloader.PluginInfos[guid] = new PluginInfo(new BepInPlugin(guid, "MultiUserChest", "1.0"));
         try
         {
-            ConflictCheck.Run();
+            ConflictCheck.Run(); // what the plug-in's Start runs once the loader has listed every plug-in
             Assert.Contains(LogLines, l => l.Contains(guid + " is installed and conflicts with VikingQoL"));
             Assert.Contains("  WARNING: " + guid + " is installed and conflicts with VikingQoL. Remove it.", Console("vqol"));
         }
         finally
         {
-            listed.Remove(print);
             Chainloader.PluginInfos.Remove(guid);
             ConflictCheck.Run();
         }
