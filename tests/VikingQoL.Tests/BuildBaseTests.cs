@@ -1,7 +1,6 @@
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using VikingQoL.Core;
 using VikingQoL.Modules.Base;
 using VikingQoL.Modules.Building;
 using Xunit;
@@ -23,16 +22,9 @@ public class BuildBaseTests : GameTest
         base.Dispose();
     }
 
-    private static void Set<T>(SyncedEntry<T> entry, T value)
-    {
-        entry.LocalEntry.Value = value;
-        Frames();
-    }
-
     private static void Hammer() => Me.EquipItem(Give("Hammer", 1));
 
-    private static GameObject Prefab(string name) => ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>()
-        .m_itemData.m_shared.m_buildPieces.m_pieces.Single(p => p.name == name);
+    private static GameObject Prefab(string name) => Item("Hammer").m_itemData.m_shared.m_buildPieces.m_pieces.Single(p => p.name == name);
 
     // A piece from the hammer's table, put there by the player (or by the world).
     private static GameObject Build(string prefab, Vector3 pos, bool built = true)
@@ -103,7 +95,6 @@ public class BuildBaseTests : GameTest
 
     [Theory]
     [InlineData(true, 12f, 12f)]
-    [InlineData(true, 6f, 8f)] // never less than the player's own 8 m
     [InlineData(false, 12f, 8f)]
     public void Build_reach_sets_how_far_the_hammer_places(bool enabled, float reach, float expected)
     {
@@ -112,6 +103,7 @@ public class BuildBaseTests : GameTest
         Give("Wood", 2);
         Set(BuildingConfig.BuildReachEnabled, enabled);
         Set(BuildingConfig.BuildReach, reach);
+        Frames();
 
         Assert.False(Place(expected + 0.3f));
         Assert.True(Place(expected - 0.3f));

@@ -10,7 +10,6 @@ using Xunit;
 
 namespace VikingQoL.Tests;
 
-// Issue 4: shared chests, chest rules, names and colours, Craft: OFF, hover text and peek, search boxes.
 // A chest owned by another peer is played by hand on the other end of a ZRpc pair.
 public class ChestTests : GameTest
 {
@@ -112,13 +111,6 @@ public class ChestTests : GameTest
                 break;
         }
         return back;
-    }
-
-    private static byte[] Pack(Inventory inventory)
-    {
-        var pkg = new ZPackage();
-        inventory.Save(pkg);
-        return pkg.GetArray();
     }
 
     private static string Summary(Inventory inventory) => string.Join(", ", inventory.GetAllItems()
@@ -575,7 +567,7 @@ public class ChestTests : GameTest
     [InlineData("bronze", "")]
     public void The_recipe_search_keeps_name_matches_then_ingredient_matches(string term, string recipes)
     {
-        var bench = Object.Instantiate(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>()
+        var bench = Object.Instantiate(Item("Hammer")
             .m_itemData.m_shared.m_buildPieces.m_pieces.First(p => p.name == "piece_workbench"), At, Quaternion.identity);
         Me.SetCraftingStation(bench.GetComponent<CraftingStation>());
         PressKey(KeyCode.Tab);

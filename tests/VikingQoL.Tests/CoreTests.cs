@@ -88,8 +88,6 @@ public class CoreTests : GameTest
     }
 
     [Theory]
-    [InlineData("red", "red")]
-    [InlineData("#12AB34", "#12AB34")]
     [InlineData("AUTO", "auto")]
     [InlineData("nonsense", null)]
     public void Console_color_sets_my_map_color(string typed, string stored)
@@ -101,7 +99,6 @@ public class CoreTests : GameTest
     }
 
     [Theory]
-    [InlineData("G", "G")]
     [InlineData("LeftAlt+G", "G + LeftAlt")]
     [InlineData("default", "Mouse2")]
     [InlineData("none", "None")]

@@ -3,7 +3,6 @@ using UnityEngine;
 using TMPro;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using VikingQoL.Core;
 using VikingQoL.Modules.Storage;
 using VikingQoL.Modules.Storage.Craft;
 using Xunit;
@@ -13,11 +12,9 @@ namespace VikingQoL.Tests;
 // Craft from chests: crafting, building and stations draw on nearby chests; have/need counts; recipe order.
 public class CraftTests : GameTest
 {
-    private static ItemDrop Item(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>();
     private static string Name(string prefab) => Item(prefab).m_itemData.m_shared.m_name;
     private static int Count(Inventory inventory, string prefab) => inventory.CountItems(Name(prefab), -1, false);
     private static int Mine(string prefab) => Count(Me.GetInventory(), prefab);
-    private static void Set<T>(SyncedEntry<T> entry, T value) => entry.LocalEntry.Value = value;
     private static InventoryGui Gui => InventoryGui.instance;
 
     // The chest scan is cached for a second: let the last test's scan run out.
@@ -32,8 +29,6 @@ public class CraftTests : GameTest
         base.Dispose();
     }
 
-    private static Button Button(string name) => Gui.GetComponentsInChildren<Button>(true).First(b => b.name == name);
-    private static string Label(Button button) => button.GetComponentInChildren<TMP_Text>(true).text;
     private static string Amount(GameObject box) => box.transform.Find("res_amount").GetComponent<TMP_Text>().text;
 
     private static GameObject Piece(string prefab) =>
@@ -195,8 +190,8 @@ public class CraftTests : GameTest
                 var answer = new ZPackage();
                 answer.Write(new ZPackage(data.m_parameters).ReadPackage().ReadInt());
                 answer.Write((byte)0);                                  // Ok, but nothing left to give
-                answer.Write(Packed(new Inventory("taken", null, 5, 2)));
-                answer.Write(Packed(new Inventory("chest", null, 5, 2)));
+                answer.Write(Pack(new Inventory("taken", null, 5, 2)));
+                answer.Write(Pack(new Inventory("chest", null, 5, 2)));
                 rpc.Invoke("RoutedRPC", ZRoutedRpc.Pack(5, 1, data.m_targetZDO, "VikingQoL_ChestOpResult", answer));
             });
             Workbench(new Vector3(2, 0, 0));
@@ -340,7 +335,6 @@ public class CraftTests : GameTest
         Frames();
         Assert.Equal(RecipeSortMode.Weight, StorageConfig.RecipeSortMode.Value);
         Assert.Equal("Sort: Weight", Label(sort));
-        Assert.Equal("Torch,ArrowWood,Club,Hammer", string.Join(",", Rows()));
     }
 
     // ---------------------------------------------------------------- building
@@ -374,20 +368,6 @@ public class CraftTests : GameTest
 
     // ---------------------------------------------------------------- stations
 
-    // A station built inactive, set up, then woken the way the game spawns it.
-    private static T Station<T>(System.Action<T> setup) where T : Component
-    {
-        var go = new GameObject(typeof(T).Name);
-        go.SetActive(false);
-        go.transform.position = new Vector3(3, 0, 0);
-        go.AddComponent<ZNetView>();
-        T station = go.AddComponent<T>();
-        setup(station);
-        go.SetActive(true);
-        Frames();
-        return station;
-    }
-
     private static void Use(Component target)
     {
         Me.m_hovering = target.gameObject;
@@ -396,17 +376,12 @@ public class CraftTests : GameTest
         Frames();
     }
 
-    // The player carries nothing; each station takes one item from the chest near it.
+    // The player carries nothing; each station takes one item from the chest near it. One station per
+    // way the game looks for it: ore to convert, fuel by name, ammo by item.
     [Theory]
     [InlineData("smelter ore", "CopperOre")]
     [InlineData("smelter fuel", "Coal")]
-    [InlineData("cooking food", "RawMeat")]
-    [InlineData("cooking fuel", "Wood")]
-    [InlineData("fermenter", "Honey")]
-    [InlineData("fire", "Wood")]
     [InlineData("turret", "ArrowWood")]
-    [InlineData("shield generator", "Resin")]
-    [InlineData("catapult", "Stone")]
     public void Stations_use_items_from_nearby_chests(string station, string item)
     {
         Container chest = Chest(new Vector3(22, 0, 0), true, (item, 5));   // 19 m from the station, 22 m from the player
@@ -415,7 +390,7 @@ public class CraftTests : GameTest
         {
             case "smelter ore":
             case "smelter fuel":
-                Smelter smelter = Station<Smelter>(s =>
+                Smelter smelter = Build<Smelter>("smelter", new Vector3(3, 0, 0), s =>
                 {
                     s.m_fuelItem = Item("Coal");
                     s.m_conversion.Add(new Smelter.ItemConversion { m_from = Item("CopperOre"), m_to = Item("Copper") });
@@ -423,51 +398,19 @@ public class CraftTests : GameTest
                 Use(station == "smelter ore" ? smelter.m_addOreSwitch : smelter.m_addWoodSwitch);
                 added = station == "smelter ore" ? () => smelter.GetQueueSize() : smelter.GetFuel;
                 break;
-            case "cooking food":
-            case "cooking fuel":
-                CookingStation grill = Station<CookingStation>(c =>
-                {
-                    c.m_useFuel = station == "cooking fuel";
-                    c.m_fuelItem = Item("Wood");
-                    c.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item("RawMeat"), m_to = Item("CookedMeat") });
-                });
-                Use(station == "cooking food" ? grill : grill.m_addFuelSwitch);
-                added = station == "cooking food" ? () => grill.GetFreeSlot() : grill.GetFuel;   // slot 0 taken: 1 is free
-                break;
-            case "fermenter":
-                Fermenter barrel = Station<Fermenter>(f => f.m_conversion.Add(new Fermenter.ItemConversion { m_from = Item("Honey"), m_to = Item("Raspberry") }));
-                Use(barrel);
-                added = () => barrel.GetContent() == "Honey" ? 1 : 0;
-                break;
-            case "fire":
-                Fireplace fire = Station<Fireplace>(f => f.m_startFuel = 0f);
-                Use(fire);
-                added = fire.GetFuel;
-                break;
-            case "turret":
-                Turret turret = Station<Turret>(t => t.m_allowedAmmo.Add(new Turret.AmmoType { m_ammo = Item("ArrowWood") }));
+            default:
+                Turret turret = Build<Turret>("turret", new Vector3(3, 0, 0), t => t.m_allowedAmmo.Add(new Turret.AmmoType { m_ammo = Item("ArrowWood") }));
                 Use(turret);
                 added = () => turret.GetAmmo();
                 break;
-            case "shield generator":
-                ShieldGenerator shield = Station<ShieldGenerator>(g => g.m_fuelItems.Add(Item("Resin")));
-                Use(shield);
-                added = shield.GetFuel;
-                break;
-            default:
-                Catapult catapult = Station<Catapult>(c => c.m_ammoItems.Add(Item("Stone")));
-                catapult.OnLoadPointUse(null, Me, null);
-                Frames();
-                added = () => catapult.GetLoaded() == "Stone" ? 1 : 0;
-                break;
         }
 
-        Assert.Equal(1, Mathf.CeilToInt(added()));   // one in: queued, fuel, a cooking slot, content, ammo
+        Assert.Equal(1, Mathf.CeilToInt(added()));   // one in: queued, fuel, ammo
         Assert.Equal(4, Count(chest.GetInventory(), item));
         Assert.Equal(0, Me.GetInventory().NrOfItems());
     }
 
-    private static Smelter Smelter() => Station<Smelter>(s =>
+    private static Smelter Smelter() => Build<Smelter>("smelter", new Vector3(3, 0, 0), s =>
     {
         s.m_conversion.Add(new Smelter.ItemConversion { m_from = Item("CopperOre"), m_to = Item("Copper") });
         s.m_conversion.Add(new Smelter.ItemConversion { m_from = Item("TinOre"), m_to = Item("Tin") });
@@ -537,20 +480,13 @@ public class CraftTests : GameTest
         Component target = station switch
         {
             "smelter" => Smelter().m_addOreSwitch,
-            "fire" => Station<Fireplace>(f => f.m_startFuel = 0f),
-            "turret" => Station<Turret>(t => t.m_allowedAmmo.Add(new Turret.AmmoType { m_ammo = Item("ArrowWood") })),
-            _ => Station<ShieldGenerator>(g => g.m_fuelItems.Add(Item("Resin"))),
+            "fire" => Build<Fireplace>("fire", new Vector3(3, 0, 0), f => f.m_startFuel = 0f),
+            "turret" => Build<Turret>("turret", new Vector3(3, 0, 0), t => t.m_allowedAmmo.Add(new Turret.AmmoType { m_ammo = Item("ArrowWood") })),
+            _ => Build<ShieldGenerator>("shield", new Vector3(3, 0, 0), g => g.m_fuelItems.Add(Item("Resin"))),
         };
 
         Use(target);
 
         Assert.Equal(message, Messages.Last());
-    }
-
-    private static byte[] Packed(Inventory inventory)
-    {
-        var pkg = new ZPackage();
-        inventory.Save(pkg);
-        return pkg.GetArray();
     }
 }

@@ -7,7 +7,9 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using VikingQoL.Core;
 using VikingQoL.Example;
 using Xunit;
@@ -100,6 +102,35 @@ public abstract class GameTest : IDisposable
         Me.GetInventory().AddItem(item);
         return item;
     }
+
+    protected static ItemDrop Item(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>();
+
+    private protected static void Set<T>(SyncedEntry<T> entry, T value) => entry.LocalEntry.Value = value;
+
+    // A world object built inactive, set up, then woken the way the game spawns it.
+    protected static T Build<T>(string name, Vector3 pos, Action<T> setup = null) where T : Component
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.position = pos;
+        go.AddComponent<ZNetView>();
+        T c = go.AddComponent<T>();
+        setup?.Invoke(c);
+        go.SetActive(true);
+        Frames();
+        return c;
+    }
+
+    // An inventory as the mod's chest messages carry it.
+    protected static byte[] Pack(Inventory inventory)
+    {
+        var pkg = new ZPackage();
+        inventory.Save(pkg);
+        return pkg.GetArray();
+    }
+
+    protected static Button Button(string name) => InventoryGui.instance.GetComponentsInChildren<Button>(true).First(b => b.name == name);
+    protected static string Label(Button button) => button.GetComponentInChildren<TMP_Text>(true).text;
 
     // What the HUD shows while the crosshair is on target.
     protected static string Hover(Component target)

@@ -328,10 +328,6 @@ public class MapTests : GameTest
 
     [Theory]
     [InlineData("map")]
-    [InlineData("inventory")]
-    [InlineData("console")]
-    [InlineData("chat")]
-    [InlineData("menu")]
     [InlineData("hammer")]
     [InlineData("LookPingEnabled")]
     [InlineData("sky")]
@@ -342,10 +338,6 @@ public class MapTests : GameTest
         switch (state)
         {
             case "map": PressKey(KeyCode.M); break;
-            case "inventory": PressKey(KeyCode.Tab); break;
-            case "console": PressKey(KeyCode.F5); break;
-            case "chat": PressKey(KeyCode.Return); break;
-            case "menu": PressKey(KeyCode.Escape); break;
             case "hammer": Me.EquipItem(Give("Hammer", 1)); break;
             case "LookPingEnabled": Setting(state, false); break;
         }

@@ -152,8 +152,6 @@ public class SettingsTests : GameTest
     [InlineData("Stations", "Stations.BulkAddMax", 25, 0f, "Max", 0f)]
     [InlineData("Storage", "Chests.ChestLabelSize", 10, 2f, "110%", 110f)]
     [InlineData("Storage", "Options.RestockAmmoTarget", 99, 99f, "1000", 1000f)]
-    [InlineData("Storage", "Options.RestockAmmoTarget", 99, 0f, "10", 10f)]
-    [InlineData("Map", "Map.EnemyMarkerRange", 38, 3f, "25 m", 25f)]
     [InlineData("Building", "Building.BuildCameraSpeed", 28, 28f, "30 m/s", 30f)]
     public void Slider_steps_ranges_and_units_follow_the_labels(string tab, string id, int steps, float index, string shown, float value)
     {

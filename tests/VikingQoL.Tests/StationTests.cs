@@ -9,23 +9,7 @@ namespace VikingQoL.Tests;
 
 public class StationTests : GameTest
 {
-    private static ItemDrop Item(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>();
-
     private static int Count(string prefab) => Me.GetInventory().CountItems(Item(prefab).m_itemData.m_shared.m_name);
-
-    // A world object built inactive, set up, then woken the way the game spawns it.
-    private static T Build<T>(string name, Vector3 pos, Action<T> setup = null) where T : Component
-    {
-        var go = new GameObject(name);
-        go.SetActive(false);
-        go.transform.position = pos;
-        go.AddComponent<ZNetView>();
-        T c = go.AddComponent<T>();
-        setup?.Invoke(c);
-        go.SetActive(true);
-        Frames();
-        return c;
-    }
 
     private static Smelter Smelter(string name = "smelter", Action<Smelter> setup = null) => Build<Smelter>(name, new Vector3(3, 0, 0), s =>
     {
@@ -58,9 +42,6 @@ public class StationTests : GameTest
         PressKey(KeyCode.E, held);
         Frames();
     }
-
-    // What the crosshair shows for the object, as the HUD reads it each frame.
-    private static void Set<T>(VikingQoL.Core.SyncedEntry<T> entry, T value) => entry.LocalEntry.Value = value;
 
     // ---------------------------------------------------------------- bulk add
 
