@@ -21,30 +21,16 @@ public class Material : Object
 {
     public Material(Shader shader) { this.shader = shader; _name = shader ? shader.name : ""; }
     public Shader shader;
-    public Color color = Color.white;
 }
 
 public class Camera : Behaviour
 {
     public float nearClipPlane = 0.3f;
-
-    // The first enabled camera on an active GameObject.
-    public static Camera main
-    {
-        get
-        {
-            foreach (var c in Life.Components)
-                if (c is Camera cam && !cam._destroyed && cam.isActiveAndEnabled) return cam;
-            return null;
-        }
-    }
 }
 
 public class Renderer : Component
 {
-    public bool enabled = true;
     public Material sharedMaterial;
-    public Material material { get => sharedMaterial; set => sharedMaterial = value; }
     public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
     public bool receiveShadows = true;
     public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
@@ -71,7 +57,6 @@ public class LineRenderer : Renderer
         if (index < 0 || index >= _positions.Length) Life.Report(new System.IndexOutOfRangeException($"SetPosition({index}) with positionCount {_positions.Length}"));
         else _positions[index] = position;
     }
-    public Vector3 GetPosition(int index) => _positions[index];
 }
 
 public struct GradientColorKey
@@ -199,7 +184,7 @@ public class Canvas : Behaviour
 public class CanvasGroup : Behaviour
 {
     public float alpha = 1f;
-    public bool interactable = true, blocksRaycasts = true;
+    public bool interactable = true;
     public bool ignoreParentGroups;
 }
 

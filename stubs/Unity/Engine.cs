@@ -48,15 +48,13 @@ public static class Time
     public static float time { get; private set; }
     public static float unscaledTime { get; private set; }
     public static float deltaTime { get; private set; }
-    public static float unscaledDeltaTime { get; private set; }
-    public static float fixedDeltaTime { get; private set; } = 0.02f;
     public static int frameCount { get; private set; }
 
-    internal static void Reset() { time = unscaledTime = deltaTime = unscaledDeltaTime = 0f; frameCount = 0; }
+    internal static void Reset() { time = unscaledTime = deltaTime = 0f; frameCount = 0; }
     internal static void Advance(float dt)
     {
         frameCount++;
-        deltaTime = unscaledDeltaTime = fixedDeltaTime = dt;
+        deltaTime = dt;
         time += dt;
         unscaledTime += dt;
     }
@@ -79,7 +77,6 @@ public static class Input
     private static readonly HashSet<KeyCode> Held = new(), Down = new HashSet<KeyCode>(), Up = new HashSet<KeyCode>();
 
     public static Vector3 mousePosition { get; private set; }
-    public static Vector2 mouseScrollDelta { get; private set; }
 
     public static bool GetKey(KeyCode key) => Held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
@@ -90,7 +87,7 @@ public static class Input
     public static void Release(KeyCode key) { if (Held.Remove(key)) Up.Add(key); }
     public static void SetMousePosition(Vector3 position) => mousePosition = position;
 
-    internal static void EndFrame() { Down.Clear(); Up.Clear(); mouseScrollDelta = Vector2.zero; }
+    internal static void EndFrame() { Down.Clear(); Up.Clear(); }
     internal static void Reset() { Held.Clear(); EndFrame(); mousePosition = Vector3.zero; }
 }
 

@@ -1,4 +1,4 @@
-// Plain stand-in for the Unity engine: the UI event system, with a host-side pointer API (click, hover, scroll).
+// Plain stand-in for the Unity engine: the UI event system, with a host-side pointer API (click, hover).
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -22,7 +22,7 @@ public class PointerEventData
     public enum InputButton { Left, Right, Middle }
     public PointerEventData(EventSystem eventSystem) { }
     public InputButton button;
-    public Vector2 position, scrollDelta;
+    public Vector2 scrollDelta;
 }
 
 public class EventSystem : UIBehaviour
@@ -88,7 +88,7 @@ public class EventSystem : UIBehaviour
     }
 
     private PointerEventData Data(PointerEventData.InputButton button) =>
-        new PointerEventData(this) { button = button, position = Input.mousePosition };
+        new PointerEventData(this) { button = button };
 
     // Host side: a click on target. A left press selects the Selectable under it (or clears the selection).
     public void Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
@@ -126,13 +126,5 @@ public class EventSystem : UIBehaviour
         var data = Data(PointerEventData.InputButton.Left);
         foreach (var g in leaving) Send(HandlersOn<IPointerExitHandler>(g), h => h.OnPointerExit(data));
         _hovered.RemoveAll(leaving.Contains);
-    }
-
-    // Host side: a mouse wheel turn over target (positive = up).
-    public void Scroll(GameObject target, float delta)
-    {
-        var data = Data(PointerEventData.InputButton.Left);
-        data.scrollDelta = new Vector2(0f, delta);
-        Send(Bubble<IScrollHandler>(target), h => h.OnScroll(data));
     }
 }

@@ -10,15 +10,12 @@ public abstract class UnityEventBase
 {
     // A new event of the same type carrying the same listeners (Instantiate).
     internal abstract UnityEventBase Copy();
-    public abstract void RemoveAllListeners();
 }
 
 public class UnityEvent : UnityEventBase
 {
     private List<UnityAction> _listeners = new();
     public void AddListener(UnityAction call) => _listeners.Add(call);
-    public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-    public override void RemoveAllListeners() => _listeners.Clear();
     public void Invoke()
     {
         foreach (var l in _listeners.ToArray()) l();
@@ -35,8 +32,6 @@ public class UnityEvent<T0> : UnityEventBase
 {
     private List<UnityAction<T0>> _listeners = new();
     public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-    public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
-    public override void RemoveAllListeners() => _listeners.Clear();
     public void Invoke(T0 arg0)
     {
         foreach (var l in _listeners.ToArray()) l(arg0);

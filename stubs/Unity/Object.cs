@@ -46,7 +46,6 @@ public class Object
     }
     public static void DestroyImmediate(Object obj) => Life.DestroyNow(obj);
 
-    public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, true, null, null);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Clone(original, parent, false, null, null);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
         Cloner.Clone(original, parent, worldPositionStays, null, null);
@@ -68,7 +67,6 @@ public sealed class GameObject : Object
     [NonSerialized] internal bool _activeSelf = true;
     public int layer { get; set; }
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, Type.EmptyTypes) { }
     public GameObject(string name, params Type[] components)
     {
@@ -81,7 +79,6 @@ public sealed class GameObject : Object
     internal GameObject(bool raw) { Life.GameObjects.Add(this); }
 
     public Transform transform => _transform;
-    public GameObject gameObject => this;
     public bool activeSelf => _activeSelf;
     public bool activeInHierarchy => _activeSelf && (_transform._parent == null || _transform._parent._go.activeInHierarchy);
 
@@ -136,7 +133,6 @@ public sealed class GameObject : Object
 
     public T GetComponent<T>() => _components.OfType<T>().FirstOrDefault();
     public Component GetComponent(Type type) => _components.Find(type.IsInstanceOfType);
-    public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
     public T[] GetComponents<T>() => _components.OfType<T>().ToArray();
 
     internal IEnumerable<GameObject> Walk(bool includeInactive)
@@ -165,13 +161,10 @@ public class Component : Object
     public Transform transform => _go?._transform;
 
     public T GetComponent<T>() => _go.GetComponent<T>();
-    public Component GetComponent(Type type) => _go.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => _go.TryGetComponent(out component);
     public T[] GetComponents<T>() => _go.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => _go.GetComponentInParent<T>(includeInactive);
-    public Component GetComponentInParent(Type type) => _go.GetComponentInParent(type, false);
 
     // UI components need a RectTransform on their GameObject.
     internal virtual bool NeedsRect => false;

@@ -57,9 +57,6 @@ public abstract class TMP_Text : MaskableGraphic
     private float RectWidth => rectTransform != null ? rectTransform.rect.width : 0f;
     public float preferredWidth => Measure(_text, 0f).x;
     public float preferredHeight => Measure(_text, RectWidth).y;
-    public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
-    public Vector2 GetPreferredValues(string text) => new Vector2(Measure(text, 0f).x, Measure(text, RectWidth).y);
-    public Vector2 GetPreferredValues(float width, float height) => Measure(_text, width);
     public void ForceMeshUpdate() { }
 }
 

@@ -81,7 +81,6 @@ public class Selectable : UIBehaviour
         return true;
     }
 
-    public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
     internal virtual void SelectionChanged(bool selected) { }
 }
 
@@ -148,23 +147,18 @@ public class Slider : Selectable
 public class Scrollbar : Selectable
 {
     public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
-    public class ScrollEvent : UnityEvent<float> { }
-    private float _value, _size = 0.2f;
+    private float _value;
     public RectTransform handleRect;
     public Direction direction;
     public int numberOfSteps;
-    public ScrollEvent onValueChanged = new();
-    public float size { get => _size; set => _size = Mathf.Clamp01(value); }
-    public float value { get => _value; set => Set(value, true); }
-    public void SetValueWithoutNotify(float input) => Set(input, false);
+    public void SetValueWithoutNotify(float input) => Set(input);
 
-    private void Set(float v, bool notify)
+    private void Set(float v)
     {
         v = Mathf.Clamp01(v);
         if (numberOfSteps > 1) v = Mathf.Round(v * (numberOfSteps - 1)) / (numberOfSteps - 1);
         if (v == _value) return;
         _value = v;
-        if (notify) onValueChanged.Invoke(v);
     }
 }
 
@@ -179,7 +173,7 @@ public class ScrollRect : UIBehaviour, IScrollHandler
     public MovementType movementType = MovementType.Elastic;
     public float scrollSensitivity = 1f;
     public Scrollbar horizontalScrollbar, verticalScrollbar;
-    public ScrollbarVisibility horizontalScrollbarVisibility, verticalScrollbarVisibility;
+    public ScrollbarVisibility verticalScrollbarVisibility;
     public ScrollRectEvent onValueChanged = new();
     internal override bool NeedsRect => true;
 
@@ -257,7 +251,7 @@ public class RectMask2D : UIBehaviour { internal override bool NeedsRect => true
 public class LayoutElement : UIBehaviour
 {
     public bool ignoreLayout;
-    public float minWidth = -1f, minHeight = -1f, preferredWidth = -1f, preferredHeight = -1f, flexibleWidth = -1f, flexibleHeight = -1f;
+    public float minWidth = -1f, minHeight = -1f, preferredWidth = -1f, preferredHeight = -1f;
     internal override bool NeedsRect => true;
 }
 
