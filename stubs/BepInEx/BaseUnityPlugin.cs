@@ -29,11 +29,9 @@ public class PluginInfo
 {
     public PluginInfo(BepInPlugin metadata, BaseUnityPlugin instance = null)
     {
-        Metadata = metadata;
         Instance = instance;
     }
 
-    public BepInPlugin Metadata { get; }
     public BaseUnityPlugin Instance { get; set; }
 }
 

@@ -8,7 +8,6 @@ namespace BepInEx;
 
 public interface IInputSystem
 {
-    Vector3 mousePosition { get; }
     IEnumerable<KeyCode> SupportedKeyCodes { get; }
     bool GetKey(KeyCode key);
     bool GetKeyDown(KeyCode key);
@@ -25,7 +24,6 @@ public static class UnityInput
         private static readonly KeyCode[] Codes =
             ((KeyCode[])Enum.GetValues(typeof(KeyCode))).Where(k => k != KeyCode.None).Distinct().ToArray();
 
-        public Vector3 mousePosition => Input.mousePosition;
         public IEnumerable<KeyCode> SupportedKeyCodes => Codes;
         public bool GetKey(KeyCode key) => Input.GetKey(key);
         public bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);

@@ -55,7 +55,6 @@ public abstract class ConfigEntryBase
     internal void Announce()
     {
         RaiseSettingChanged();
-        ConfigFile.OnSettingChanged(this);
     }
 }
 
@@ -83,12 +82,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
     protected override void RaiseSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
 }
 
-public sealed class SettingChangedEventArgs : EventArgs
-{
-    public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
-    public ConfigEntryBase ChangedSetting { get; }
-}
-
 // Section and key of a setting; equal when both are.
 public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
 {
@@ -109,8 +102,6 @@ public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
     public bool Equals(ConfigDefinition other) => other is not null && Section == other.Section && Key == other.Key;
     public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
     public override int GetHashCode() => HashCode.Combine(Section, Key);
-    public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => a is null ? b is null : a.Equals(b);
-    public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !(a == b);
     public override string ToString() => Section + "." + Key;
 }
 
@@ -131,9 +122,6 @@ public class ConfigDescription
 // Limits what a setting may hold.
 public abstract class AcceptableValueBase
 {
-    protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-
-    public Type ValueType { get; }
     public abstract object Clamp(object value);
     public abstract bool IsValid(object value);
     public abstract string ToDescriptionString();
@@ -141,7 +129,7 @@ public abstract class AcceptableValueBase
 
 public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 {
-    public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+    public AcceptableValueRange(T minValue, T maxValue)
     {
         if (Comparer<T>.Default.Compare(minValue, maxValue) > 0)
             throw new ArgumentException($"minValue {minValue} is above maxValue {maxValue}");

@@ -30,13 +30,7 @@ public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntry
     // Write the file whenever a value is set or an entry is bound.
     public bool SaveOnConfigSet { get; set; } = true;
 
-    // Raised after any entry's value changed.
-    public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
-    public int Count => _entries.Count;
-    public ICollection<ConfigDefinition> Keys => _entries.Select(e => e.Definition).ToList();
     public ConfigEntryBase this[ConfigDefinition key] => _byDefinition[key];
-    public bool ContainsKey(ConfigDefinition key) => _byDefinition.ContainsKey(key);
 
     // Unbinds the entry; its line leaves the file on the next save.
     public bool Remove(ConfigDefinition key)
@@ -109,8 +103,6 @@ public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntry
         => _entries.Select(e => new KeyValuePair<ConfigDefinition, ConfigEntryBase>(e.Definition, e)).ToList().GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-    internal void OnSettingChanged(ConfigEntryBase entry) => SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
 
     // Sets the entry from file text without saving or events; a bad value is logged and left alone.
     private bool Read(ConfigEntryBase entry, string text)

@@ -32,9 +32,6 @@ public readonly struct KeyboardShortcut : IEquatable<KeyboardShortcut>
     public override string ToString() =>
         MainKey == KeyCode.None ? "None" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
 
-    // Reads ToString's text back; anything else gives Empty.
-    public static KeyboardShortcut Deserialize(string str) => TryParse(str, out var result) ? result : Empty;
-
     internal static bool TryParse(string str, out KeyboardShortcut result)
     {
         result = Empty;
@@ -61,7 +58,4 @@ public readonly struct KeyboardShortcut : IEquatable<KeyboardShortcut>
         foreach (var m in Modifiers) hash.Add(m);
         return hash.ToHashCode();
     }
-
-    public static bool operator ==(KeyboardShortcut a, KeyboardShortcut b) => a.Equals(b);
-    public static bool operator !=(KeyboardShortcut a, KeyboardShortcut b) => !a.Equals(b);
 }
