@@ -32,7 +32,7 @@ public class Character : MonoBehaviour
     public virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_seman = new SEMan(this);
+        m_seman = new SEMan();
         s_characters.Add(this);
     }
 
@@ -135,11 +135,10 @@ public class Player : Humanoid
     public GameObject m_standingOnShip, m_controlledShip;
 
     public Vector3 m_moveDir;
-    public bool m_run, m_crouch;
+    public bool m_run;
     public float m_lookYaw, m_lookPitch;
     public bool m_inShelter;
     public int m_comfortLevel = 1;
-    public float m_lastDamageTime = -1f;
 
     public override void Awake()
     {
@@ -267,7 +266,6 @@ public class Player : Humanoid
     {
         m_moveDir = movedir;
         m_run = run;
-        m_crouch = crouch;
     }
 
     public void SetMouseLook(Vector2 mouseLook)
@@ -294,7 +292,7 @@ public class Player : Humanoid
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnDamaged(float damage) => m_lastDamageTime = Time.time;
+    public void OnDamaged(float damage) { }
 
     public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
     {
@@ -485,7 +483,6 @@ public class StatusEffect
     public float m_ttl;
     public float m_time;
     public StatusAttribute m_attributes;
-    public Character m_character;
 
     public int NameHash() => m_name.GetStableHashCode();
     public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
@@ -496,10 +493,7 @@ public class SEMan
 {
     public static readonly int s_statusEffectResting = "Resting".GetStableHashCode();
 
-    public Character m_character;
     public readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-
-    public SEMan(Character character) => m_character = character;
 
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false)
     {
@@ -510,7 +504,6 @@ public class SEMan
             return have;
         }
         var copy = statusEffect.Clone();
-        copy.m_character = m_character;
         copy.m_time = 0f;
         m_statusEffects.Add(copy);
         return copy;
@@ -643,9 +636,6 @@ public class Tameable : MonoBehaviour, Hoverable
 public class Procreation : MonoBehaviour
 {
     public float m_pregnancyDuration = 10f;
-    [NonSerialized] public ZNetView m_nview;
-
-    public void Awake() => m_nview = GetComponent<ZNetView>();
 }
 
 public class Growup : MonoBehaviour
@@ -726,11 +716,7 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType { TopLeft = 1, Center = 2 }
 
-    public static MessageHud instance;
     public static readonly List<string> History = new List<string>();
-
-    public void Awake() => instance = this;
-    public void OnDestroy() { if (instance == this) instance = null; }
 
     public static void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
     {

@@ -266,7 +266,6 @@ public class PrivateArea : MonoBehaviour
 {
     public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
 
-    public string m_name = "$piece_guardstone";
     public float m_radius = 32f;
     public bool m_enabled = true;
     public long m_ownerID;

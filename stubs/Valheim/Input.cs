@@ -80,7 +80,6 @@ public class ZInput
     public static bool IsGamepadMouseActive() => IsGamepadActive();
 
     public static Vector3 pointerPosition => Input.mousePosition;
-    public static Vector3 mousePosition => Input.mousePosition;
 
     // How far the mouse moved since the previous frame (zero when it was not read then).
     public static Vector2 GetMouseDelta()

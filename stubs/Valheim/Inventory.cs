@@ -12,23 +12,17 @@ using UnityEngine;
 
 public class Inventory
 {
-    public string m_name;
-    public Sprite m_bkg;
     public int m_width;
     public int m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
-    public float m_totalWeight;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -36,7 +30,6 @@ public class Inventory
         m_inventory.OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).ToList();
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public int NrOfItems() => m_inventory.Count;
-    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public bool ContainsItemByName(string name) => m_inventory.Exists(i => i.m_shared.m_name == name);
     public bool InBounds(int x, int y) => x >= 0 && y >= 0 && x < m_width && y < m_height;
@@ -267,7 +260,6 @@ public class Inventory
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Changed()
     {
-        m_totalWeight = m_inventory.Sum(i => i.GetWeight());
         m_onChanged?.Invoke();
     }
 

@@ -552,7 +552,6 @@ public class InventoryGrid : MonoBehaviour
         public InventoryGrid m_grid;
         public Image m_icon;
         public TMP_Text m_amount;
-        public bool m_used;
 
         public void OnPointerClick(PointerEventData eventData)
         {
@@ -597,7 +596,6 @@ public class InventoryGrid : MonoBehaviour
         foreach (Element element in m_elements)
         {
             ItemDrop.ItemData item = m_inventory.GetItemAt(element.Position.x, element.Position.y);
-            element.m_used = item != null;
             element.m_icon.enabled = item != null && item != dragItem;
             element.m_amount.text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack.ToString() : "";
         }

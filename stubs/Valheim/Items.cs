@@ -125,10 +125,8 @@ public class ItemDrop : MonoBehaviour
 
 public class Recipe
 {
-    public string name = "";
     public ItemDrop m_item;
     public int m_amount = 1;
-    public bool m_enabled = true;
     public CraftingStation m_craftingStation;
     public Piece.Requirement[] m_resources = Array.Empty<Piece.Requirement>();
     public bool m_requireOnlyOneIngredient;
@@ -304,7 +302,7 @@ public class ObjectDB : MonoBehaviour
 
         Recipe R(string item, int amount, string station, params (string, int)[] cost) => new Recipe
         {
-            name = "Recipe_" + item, m_item = drops[item], m_amount = amount,
+            m_item = drops[item], m_amount = amount,
             m_craftingStation = station != null ? stations[station] : null, m_resources = Cost(cost),
         };
         m_recipes.Add(R("Hammer", 1, null, ("Wood", 3), ("Stone", 2)));

@@ -181,14 +181,8 @@ internal static class SettingsPrefab
 public class UITooltip : MonoBehaviour
 {
     public GameObject m_tooltipPrefab { get; set; }
-    public string m_topic { get; set; } = "";
+    public string m_topic { set { } }
     public string m_text { get; set; } = "";
-
-    public void Set(string topic, string text)
-    {
-        m_topic = topic;
-        m_text = text;
-    }
 }
 
 public class UIGamePad : MonoBehaviour

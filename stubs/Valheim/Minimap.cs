@@ -21,10 +21,6 @@ public class Minimap : MonoBehaviour
         public PinType m_type;
         public Sprite m_icon;
         public Vector3 m_pos;
-        public bool m_save;
-        public bool m_checked;
-        public long m_ownerID;
-        public Splatform.PlatformUserID m_author;
         public bool m_doubleSize;
         public float m_removeTime;
         public RectTransform m_uiElement;
@@ -44,12 +40,10 @@ public class Minimap : MonoBehaviour
     public GameObject m_largeRoot;
     public Image m_mapImageSmall;
     public Image m_mapImageLarge;
-    public RectTransform m_pinRootSmall;
     public RectTransform m_pinRootLarge;
     public RectTransform m_smallMarker;
     public RectTransform m_largeMarker;
     public TMP_Text m_biomeNameSmall;
-    public TMP_Text m_biomeNameLarge;
     public GameObject m_nameInput;
 
     public List<PinData> m_pins = new List<PinData>();
@@ -79,7 +73,6 @@ public class Minimap : MonoBehaviour
         m_smallRoot = small.gameObject;
         m_mapImageSmall = GuiBuild.Rect("map", small).gameObject.AddComponent<Image>();
         m_mapImageSmall.rectTransform.sizeDelta = small.sizeDelta;
-        m_pinRootSmall = GuiBuild.Rect("pin_root", small);
         m_smallMarker = GuiBuild.Rect("player_marker", small);
         GuiBuild.Rect("icon", m_smallMarker).gameObject.AddComponent<Image>();
         m_biomeNameSmall = GuiBuild.Text("biome_name", small, "");
@@ -93,7 +86,6 @@ public class Minimap : MonoBehaviour
         m_pinRootLarge = GuiBuild.Rect("pin_root", large);
         m_largeMarker = GuiBuild.Rect("player_marker", large);
         GuiBuild.Rect("icon", m_largeMarker).gameObject.AddComponent<Image>();
-        m_biomeNameLarge = GuiBuild.Text("biome_name", large, "");
         m_nameInput = GuiBuild.Rect("pin_name_input", large).gameObject;
         m_nameInput.SetActive(false);
 
@@ -226,8 +218,7 @@ public class Minimap : MonoBehaviour
     {
         var pin = new PinData
         {
-            m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked,
-            m_ownerID = ownerID, m_author = author, m_icon = GetSprite(type),
+            m_pos = pos, m_type = type, m_name = name, m_icon = GetSprite(type),
         };
         m_pins.Add(pin);
         m_pinUpdateRequired = true;

@@ -84,8 +84,6 @@ public class ZPackage
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public byte[] GetArray() => m_stream.ToArray();
-    public int Size() => (int)m_stream.Length;
-    public void Clear() { m_stream.SetLength(0); m_stream.Position = 0; }
 
     // RPC arguments: each by its runtime type.
     public void WriteObject(object value)
@@ -185,11 +183,6 @@ public class ZRpc
 
     public void Register(string name, Action<ZRpc> f) => m_functions[name] = (rpc, pkg) => f(rpc);
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name] = (rpc, pkg) => f(rpc, pkg.Read<T>());
-    public void Register<T1, T2>(string name, Action<ZRpc, T1, T2> f) =>
-        m_functions[name] = (rpc, pkg) => { var a = pkg.Read<T1>(); var b = pkg.Read<T2>(); f(rpc, a, b); };
-    public void Register<T1, T2, T3>(string name, Action<ZRpc, T1, T2, T3> f) =>
-        m_functions[name] = (rpc, pkg) => { var a = pkg.Read<T1>(); var b = pkg.Read<T2>(); var c = pkg.Read<T3>(); f(rpc, a, b, c); };
-    public void Unregister(string name) => m_functions.Remove(name);
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -226,7 +219,6 @@ public class ZNetPeer
     public string m_playerName;
     public ZDOID m_characterID;
     public Vector3 m_refPos;
-    public bool m_publicRefPos = true;
     public bool m_server;
 
     public ZNetPeer(ZRpc rpc = null, long uid = 0, string playerName = "")
@@ -245,7 +237,6 @@ public class ZNet : MonoBehaviour
         public string m_name;
         public ZDOID m_characterID;
         public Vector3 m_position;
-        public bool m_publicPosition;
     }
 
     public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed }
@@ -354,10 +345,10 @@ public class ZNet : MonoBehaviour
         var list = new List<PlayerInfo>();
         var local = Player.m_localPlayer;
         if (local != null)
-            list.Add(new PlayerInfo { m_name = local.GetPlayerName(), m_characterID = local.GetZDOID(), m_position = local.transform.position, m_publicPosition = true });
+            list.Add(new PlayerInfo { m_name = local.GetPlayerName(), m_characterID = local.GetZDOID(), m_position = local.transform.position });
         foreach (var peer in m_peers)
             if (!peer.m_server || !peer.m_characterID.IsNone())
-                list.Add(new PlayerInfo { m_name = peer.m_playerName, m_characterID = peer.m_characterID, m_position = peer.m_refPos, m_publicPosition = peer.m_publicRefPos });
+                list.Add(new PlayerInfo { m_name = peer.m_playerName, m_characterID = peer.m_characterID, m_position = peer.m_refPos });
         return list;
     }
 }
@@ -417,7 +408,6 @@ public class ZRoutedRpc
     public void Register(string name, Action<long, ZPackage> f) => m_functions[name] = f;
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, ZDOID.None, methodName, parameters);
-    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
@@ -524,11 +514,8 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (sender, pkg) => f(sender, pkg.Read<T>());
     public void Register<T1, T2>(string name, Action<long, T1, T2> f) =>
         m_functions[name] = (sender, pkg) => { var a = pkg.Read<T1>(); var b = pkg.Read<T2>(); f(sender, a, b); };
-    public void Register<T1, T2, T3>(string name, Action<long, T1, T2, T3> f) =>
-        m_functions[name] = (sender, pkg) => { var a = pkg.Read<T1>(); var b = pkg.Read<T2>(); var c = pkg.Read<T3>(); f(sender, a, b, c); };
     public void Register<T1, T2, T3, T4>(string name, Action<long, T1, T2, T3, T4> f) =>
         m_functions[name] = (sender, pkg) => { var a = pkg.Read<T1>(); var b = pkg.Read<T2>(); var c = pkg.Read<T3>(); var d = pkg.Read<T4>(); f(sender, a, b, c, d); };
-    public void Unregister(string name) => m_functions.Remove(name);
 
     // To the owner of the object (everybody when it has none).
     public void InvokeRPC(string method, params object[] parameters)

@@ -23,7 +23,6 @@ public class Piece : MonoBehaviour
     public static readonly List<Piece> s_allPieces = new List<Piece>();
 
     public string m_name = "";
-    public string m_description = "";
     public int m_comfort;
     public ComfortGroup m_comfortGroup;
     public CraftingStation m_craftingStation;

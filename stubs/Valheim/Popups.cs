@@ -85,7 +85,6 @@ public delegate void PopupButtonCallback();
 // A popup on the stack: the top one is shown.
 public abstract class PopupBase
 {
-    public string header;
     public string text;
 }
 
@@ -96,7 +95,6 @@ public class YesNoPopup : PopupBase
 
     public YesNoPopup(string header, string text, PopupButtonCallback yesCallback, PopupButtonCallback noCallback, bool localizeText = true)
     {
-        this.header = localizeText && Localization.instance != null ? Localization.instance.Localize(header) : header;
         this.text = localizeText && Localization.instance != null ? Localization.instance.Localize(text) : text;
         this.yesCallback = yesCallback;
         this.noCallback = noCallback;

@@ -9,7 +9,6 @@ namespace Valheim.UI
     public class RadialMenuElement
     {
         public string Name;
-        public ItemDrop.ItemData m_item;
         public System.Func<bool> m_onSelect;
     }
 
@@ -56,7 +55,6 @@ namespace Valheim.UI
             elements.Add(new RadialMenuElement
             {
                 Name = item.m_shared.m_name,
-                m_item = item,
                 m_onSelect = () =>
                 {
                     Interactable target = radial.HoverObject ? radial.HoverObject.GetComponentInParent<Interactable>() : null;
@@ -74,12 +72,6 @@ namespace Splatform
     {
         public string m_platform;
         public string m_userID;
-
-        public PlatformUserID(string platform, string userID)
-        {
-            m_platform = platform;
-            m_userID = userID;
-        }
 
         public override string ToString() => m_platform + "_" + m_userID;
     }

@@ -116,7 +116,6 @@ public class Switch : MonoBehaviour, Hoverable, Interactable
 
     public Callback m_onUse;
     public TooltipCallback m_onHover;
-    public string m_name = "";
     public string m_hoverText = "";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -870,7 +869,6 @@ public class SapCollector : MonoBehaviour, Hoverable
 // The root a sap collector drains.
 public class ResourceRoot : MonoBehaviour
 {
-    public float m_maxLevel = 100f;
     public float m_level = 100f;
 
     public bool CanDrain(float amount) => m_level > amount;

@@ -20,12 +20,10 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             Context = context;
         }
@@ -37,22 +35,14 @@ public class Terminal : MonoBehaviour
     // Constructing one registers it by name for every terminal; a second one of the same name replaces the first.
     public class ConsoleCommand
     {
-        public string Command;
-        public string Description;
         public ConsoleEvent action;
-        public bool IsCheat;
-        public bool OnlyServer;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false,
             bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false,
             Func<List<string>> optionsFetcher = null, bool alwaysRefreshTabOptions = false, bool remoteCommand = false,
             bool onlyAdmin = false)
         {
-            Command = command;
-            Description = description;
             this.action = action;
-            IsCheat = isCheat;
-            OnlyServer = onlyServer;
             commands[command.ToLowerInvariant()] = this;
         }
 
@@ -78,18 +68,9 @@ public class Terminal : MonoBehaviour
         InitTerminal();
     }
 
-    // The built-in commands.
+    // Where the game registers its commands; the stand-in has none of its own.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void InitTerminal()
-    {
-        new ConsoleCommand("help", "Shows the commands", args =>
-        {
-            foreach (ConsoleCommand command in commands.Values.OrderBy(c => c.Command))
-                args.Context.AddString(command.Command + " - " + command.Description);
-        });
-        new ConsoleCommand("clear", "Clears the window", args => args.Context.m_chatBuffer.Clear());
-        new ConsoleCommand("echo", "Prints the rest of the line", args => args.Context.AddString(string.Join(" ", args.Args.Skip(1))));
-    }
+    public void InitTerminal() { }
 
     // Prints a line: to the window, to the kept buffer and to standard output.
     public void AddString(string text)

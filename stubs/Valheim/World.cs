@@ -32,7 +32,6 @@ public static class StringExtensionMethods
 public struct Vector2i : IEquatable<Vector2i>
 {
     public int x, y;
-    public static readonly Vector2i zero = new Vector2i(0, 0);
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
     public static bool operator ==(Vector2i a, Vector2i b) => a.x == b.x && a.y == b.y;
     public static bool operator !=(Vector2i a, Vector2i b) => !(a == b);
@@ -133,36 +132,24 @@ public class ZDO
     public void Set(int hash, long value) => SetValue(hash, value);
     public void Set(int hash, string value) => SetValue(hash, value ?? "");
     public void Set(int hash, bool value) => SetValue(hash, value ? 1 : 0); // stored as an int, as the game does
-    public void Set(int hash, Vector3 value) => SetValue(hash, value);
     public void Set(int hash, byte[] value) => SetValue(hash, value);
-    public void Set(int hash, ZDOID value) => SetValue(hash, value);
 
     public void Set(string key, int value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, float value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, long value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, string value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, bool value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, Vector3 value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, byte[] value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, ZDOID value) => Set(key.GetStableHashCode(), value);
 
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => m_values.TryGetValue(hash, out var v) && v is int i ? i != 0 : defaultValue;
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
-    public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
 
     public int GetInt(string key, int defaultValue = 0) => GetInt(key.GetStableHashCode(), defaultValue);
     public float GetFloat(string key, float defaultValue) => GetFloat(key.GetStableHashCode(), defaultValue);
     public long GetLong(string key, long defaultValue) => GetLong(key.GetStableHashCode(), defaultValue);
     public string GetString(string key, string defaultValue) => GetString(key.GetStableHashCode(), defaultValue);
-    public bool GetBool(string key, bool defaultValue = false) => GetBool(key.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string key, Vector3 defaultValue) => GetVec3(key.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string key, byte[] defaultValue = null) => GetByteArray(key.GetStableHashCode(), defaultValue);
-    public ZDOID GetZDOID(string key) => GetZDOID(key.GetStableHashCode());
 
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) =>
         m_connections.TryGetValue(type, out var id) ? id : ZDOID.None;
