@@ -1,4 +1,4 @@
-// Plain stand-in for the Unity engine: the UI event system, with a host-side pointer API (click, hover).
+// Plain stand-in for the Unity engine: the UI event system, with a host-side pointer API (click, hover, scroll).
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -126,5 +126,13 @@ public class EventSystem : UIBehaviour
         var data = Data(PointerEventData.InputButton.Left);
         foreach (var g in leaving) Send(HandlersOn<IPointerExitHandler>(g), h => h.OnPointerExit(data));
         _hovered.RemoveAll(leaving.Contains);
+    }
+
+    // Host side: a mouse wheel turn over target (positive = up).
+    public void Scroll(GameObject target, float delta)
+    {
+        var data = Data(PointerEventData.InputButton.Left);
+        data.scrollDelta = new Vector2(0f, delta);
+        Send(Bubble<IScrollHandler>(target), h => h.OnScroll(data));
     }
 }

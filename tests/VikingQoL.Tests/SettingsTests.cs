@@ -124,6 +124,15 @@ public class SettingsTests : GameTest
     }
 
     [Fact]
+    public void Wheel_notch_reported_as_120_scrolls_one_step()
+    {
+        Open();
+        var content = (RectTransform)Panel.Find("TabContent/Pages/Storage/Viewport/Content");
+        EventSystem.current.Scroll(content.GetChild(3).gameObject, -120f);
+        Assert.Equal(90f, content.anchoredPosition.y, 3); // one step of the list's sensitivity, not 120
+    }
+
+    [Fact]
     public void Slider_writes_once_it_has_rested()
     {
         Open();
