@@ -127,6 +127,8 @@ public class SettingsTests : GameTest
     public void Wheel_notch_reported_as_120_scrolls_one_step()
     {
         Open();
+        ShowTab("Storage");
+        Frames(); // laid out
         var content = (RectTransform)Panel.Find("TabContent/Pages/Storage/Viewport/Content");
         EventSystem.current.Scroll(content.GetChild(3).gameObject, -120f);
         Assert.Equal(90f, content.anchoredPosition.y, 3); // one step of the list's sensitivity, not 120
