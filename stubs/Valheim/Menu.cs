@@ -181,7 +181,7 @@ internal static class SettingsPrefab
 public class UITooltip : MonoBehaviour
 {
     public GameObject m_tooltipPrefab { get; set; }
-    public string m_topic { set { } }
+    public string m_topic { get; set; } = "";
     public string m_text { get; set; } = "";
 }
 
