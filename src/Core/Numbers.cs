@@ -15,8 +15,9 @@ internal static class Numbers
     // Rounds down, so 1999 never reads as 2k.
     private static string Trim(float value, string format)
     {
-        float step = format == "0" ? 1f : 0.1f;
-        float down = (float)System.Math.Truncate(value / step) * step;
+        // In decimal, since 1.3f / 0.1f lands just below 13 and would read as 1.2k.
+        decimal step = format == "0" ? 1m : 0.1m;
+        decimal down = decimal.Truncate((decimal)value / step) * step;
         return down.ToString(format, System.Globalization.CultureInfo.InvariantCulture);
     }
 }

@@ -43,13 +43,14 @@ public class ChestTests : GameTest
     // ---- the owner of a chest, played by hand on the mod's wire format
 
     private Container _owner;      // the chest the peer owns
+    private ZRpc _them;            // the peer's end of the pair
     private Inventory _held;       // its contents, as the owner sees them
     private bool _silent;          // the owner stops answering chest ops
     private int _notOwnerAnswers;  // answers "not the owner" this many times first
 
     private Container RemoteChest(params (string, int)[] contents)
     {
-        Peer();
+        _them = Peer();
         Container chest = Chest(At, true, contents);
         chest.m_nview.GetZDO().SetOwner(2);
         _held = new Inventory("held", null, 5, 2);
@@ -336,22 +337,25 @@ public class ChestTests : GameTest
         Assert.DoesNotContain(Messages, m => m.Contains("$inventory_full")); // every move here fits
     }
 
-    [Fact]
-    public void An_owner_that_never_answers_gives_the_sent_stack_back_after_three_seconds()
+    // Items on their way in or out are settled by the owner's answer, however late it comes.
+    [Theory]
+    [InlineData("put", "", "Wood 30 0,0, Resin 5 4,1")]
+    [InlineData("take", "Resin 5 0,0, Wood 30 1,0", "")]
+    public void An_answer_after_three_seconds_still_settles_the_move(string move, string player, string chest)
     {
         Give("Resin", 5);
         Container box = RemoteChest(("Wood", 30));
         _silent = true;
 
-        Click(InventoryGui.instance.m_playerGrid, 0, 0);
-        Click(InventoryGui.instance.m_containerGrid, 4, 1);
-        Frames(2);
-        Assert.Equal("", Summary(Me.GetInventory()));
+        if (move == "put") { Click(InventoryGui.instance.m_playerGrid, 0, 0); Click(InventoryGui.instance.m_containerGrid, 4, 1); }
+        else Click(InventoryGui.instance.m_containerGrid, 0, 0, right: true);
         Seconds(3.5f);
+        _silent = false;
+        Play(_them, _heard.Last(d => d.m_methodName == "VikingQoL_ChestOp"));
+        Frames(4);
 
-        Assert.Equal("Resin 5 0,0", Summary(Me.GetInventory()));
-        Assert.Contains("The chest didn't respond, try again.", Messages);
-        Assert.Equal("Wood 30 0,0", Summary(box.GetInventory()));
+        Assert.Equal(player, Summary(Me.GetInventory()));
+        Assert.Equal(chest, Summary(box.GetInventory()));
     }
 
     [Fact]

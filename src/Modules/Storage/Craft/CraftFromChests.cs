@@ -474,11 +474,11 @@ internal static class CraftFromChests
             int inInv = BestCount(inventory, r);
             int inChests = NearbyChests.Count(chests, name);
             int wanted = StorageConfig.InventoryFirst.Value ? amount - inInv : Math.Min(amount, inChests);
-            if (wanted <= 0)
+            if (wanted <= 0 && inInv >= amount)
             {
                 continue; // the inventory already covers it, there is nothing to move
             }
-            if (wanted > inChests)
+            if (inInv + inChests < amount)
             {
                 return null; // not available, leave it to the game's own messages
             }

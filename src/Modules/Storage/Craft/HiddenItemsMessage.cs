@@ -106,6 +106,10 @@ internal static class HiddenItemsMessage
                 {
                     locked = true;
                 }
+                else
+                {
+                    return null; // in reach after all
+                }
             }
         }
         if (locked && ignored)

@@ -217,7 +217,10 @@ internal static class ContainerService
         SharedChestUI.RestoreDrag(chest, drag);
     }
 
-    /// <summary>Driven by SharedChest's frame loop, so a lost answer doesn't hang forever.</summary>
+    /// <summary>
+    /// Driven by SharedChest's frame loop, so a lost answer to a move or sort doesn't hang forever.
+    /// Items on their way in or out wait for the owner's answer however late, or for the chest to go.
+    /// </summary>
     internal static void Tick()
     {
         if (PendingOps.Count == 0) return;
@@ -235,7 +238,7 @@ internal static class ContainerService
                 if (now >= pending.RetryAt) Transmit(pending);
                 continue;
             }
-            if (now - pending.SentAt > TimeoutSeconds)
+            if (now - pending.SentAt > TimeoutSeconds && (OpType)pending.Request[0] is OpType.Move or OpType.Sort)
             {
                 PendingOps.Remove(pending.Id);
                 Log.Warn($"Chest op {pending.Id} timed out.");

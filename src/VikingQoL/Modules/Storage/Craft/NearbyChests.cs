@@ -321,13 +321,20 @@ namespace VikingQoL.Modules.Storage.Craft
                 GiveToPlayerOrDrop(items);
                 return;
             }
-            ContainerService.Put(chest, items, null, false, (status, leftovers) => GiveToPlayerOrDrop(leftovers));
+            ContainerService.Put(chest, items, null, false, (status, leftovers) => GiveToPlayerOrDrop(leftovers, chest));
         }
 
-        private static void GiveToPlayerOrDrop(Inventory items)
+        private static void GiveToPlayerOrDrop(Inventory items, Container chest = null)
         {
             var player = Player.m_localPlayer;
-            if (player == null) return;
+            if (player == null)
+            {
+                // Nobody to give them to: they go on the ground by the chest, if it is still there.
+                if (chest != null && chest.m_nview.IsValid())
+                    foreach (var it in items.GetAllItems().ToList())
+                        ItemDrop.DropItem(it, it.m_stack, chest.transform.position + Vector3.up, Quaternion.identity);
+                return;
+            }
 
             // ToList snapshots, since moving items out of `items` changes its list.
             var all = items.GetAllItems().ToList();
