@@ -359,6 +359,19 @@ public class ChestTests : GameTest
     }
 
     [Fact]
+    public void A_move_the_owner_never_answers_is_given_up_after_three_seconds()
+    {
+        RemoteChest(("Wood", 30));
+        _silent = true;
+
+        Click(InventoryGui.instance.m_containerGrid, 0, 0);
+        Click(InventoryGui.instance.m_containerGrid, 3, 1);
+        Seconds(3.5f);
+
+        Assert.Contains("The chest didn't respond, try again.", Messages);
+    }
+
+    [Fact]
     public void An_answer_from_a_peer_that_no_longer_owns_the_chest_is_asked_again()
     {
         Container box = RemoteChest(("Wood", 30));
