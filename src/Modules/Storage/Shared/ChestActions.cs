@@ -61,7 +61,7 @@ internal static class ChestActions
         ContainerService.Take(chest, new[] { TakeItem.From(item, amount) }, (status, taken) =>
         {
             Report(status);
-            DropAll(taken, full: false);
+            DropAll(chest, taken, full: false);
         });
     }
 
@@ -205,7 +205,7 @@ internal static class ChestActions
         }
         if (items.NrOfItems() > 0)
         {
-            DropAll(items);
+            DropAll(chest, items);
         }
     }
 
@@ -228,16 +228,24 @@ internal static class ChestActions
         }
         if (chest == null || !chest.m_nview.IsValid())
         {
-            DropAll(items);
+            DropAll(chest, items);
             return;
         }
-        ContainerService.Put(chest, items, null, false, (status, leftovers) => DropAll(leftovers));
+        ContainerService.Put(chest, items, null, false, (status, leftovers) => DropAll(chest, leftovers));
     }
 
     // Leftovers that didn't fit say the inventory is full; a drop the player asked for says nothing.
-    private static void DropAll(Inventory items, bool full = true)
+    private static void DropAll(Container chest, Inventory items, bool full = true)
     {
         Player player = LocalPlayer;
+        if (player == null && chest != null && chest.m_nview.IsValid())
+        {
+            // Nobody to give them to: they go on the ground by the chest.
+            foreach (ItemDrop.ItemData item in items.GetAllItems().ToList())
+            {
+                ItemDrop.DropItem(item, item.m_stack, chest.transform.position + Vector3.up, Quaternion.identity);
+            }
+        }
         if (player == null || items.NrOfItems() == 0)
         {
             return;
