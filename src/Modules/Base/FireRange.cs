@@ -9,7 +9,7 @@ using VikingQoL.Core;
 
 namespace VikingQoL.Modules.Base;
 
-// FireplaceRange: scales the warmth zone of player-built comfort fires by FireRangePercent.
+// FireRange: scales the warmth zone of player-built comfort fires by FireRangePercent.
 //
 //  - the original heat zone loses its Heat flag, and a scaled copy (a child object named
 //    "VikingQoL_Warmth") carries the heat instead.

@@ -7,7 +7,7 @@ namespace VikingQoL.Modules.Building
         // Every frame, set the local player's max build distance: the build camera's range while it is on,
         // otherwise the configured reach, never less than the player's own value.
         private static Player _player;
-        private static float _vanilla = 5f;
+        private static float _vanilla = FallbackVanilla;
 
         private const float FallbackVanilla = 5f;
 

@@ -112,7 +112,7 @@ namespace VikingQoL.Modules.Map
         private static void Sync(Minimap map)
         {
             bool active = Beacons.Active;
-            bool pins = active && map.m_visibleIconTypes[12];
+            bool pins = active && map.m_visibleIconTypes[(int)Minimap.PinType.Ping];
             bool beams = active && MapConfig.ShowBeacons.Value;
 
             foreach (long uid in new List<long>(Visuals.Keys))
@@ -219,15 +219,15 @@ namespace VikingQoL.Modules.Map
                 if (!visible)
                 {
                     // Behind or off screen: pin it to the left or right screen edge
-                    Vector3 local3 = worldPos - cam.transform.position;
-                    bool left = Vector3.Dot(cam.transform.right, local3) < 0f;
-                    Vector3 flat = local3;
+                    Vector3 toLabel = worldPos - cam.transform.position;
+                    bool left = Vector3.Dot(cam.transform.right, toLabel) < 0f;
+                    Vector3 flat = toLabel;
                     flat.y = 0f;
                     Vector3 fwd = cam.transform.forward;
                     fwd.y = 0f;
                     fwd.Normalize();
                     fwd *= flat.magnitude;
-                    screenPos = Utils.WorldToScreenPointScaled(cam, cam.transform.position + fwd + Vector3.up * local3.y);
+                    screenPos = Utils.WorldToScreenPointScaled(cam, cam.transform.position + fwd + Vector3.up * toLabel.y);
                     screenPos.x = left ? 0 : Screen.width;
                 }
                 screenPos = chat.ClampToScreenEdge(screenPos, (RectTransform)shown.Label.transform, true);

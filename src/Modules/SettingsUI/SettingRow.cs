@@ -206,11 +206,11 @@ namespace VikingQoL.Modules.SettingsUI
         internal KeyRow(ConfigEntryBase entry, SettingLabels.Def def, RectTransform area) : base(entry, def)
         {
             UiKit.KeyBox(Slot(area, "Key", 0, new Vector2(210, 30)), StartCapture, out _label);
-            _mark = UiKit.Text(Slot(area, "Shared", KeyBoxUsedBy, new Vector2(24, 30)), "", UiKit.Font.Value, 20,
+            _mark = UiKit.Text(Slot(area, "Shared", SharedMarkX, new Vector2(24, 30)), "", UiKit.Font.Value, 20,
                 UiKit.Orange, TMPro.TextAlignmentOptions.Center);
         }
 
-        private const float KeyBoxUsedBy = 216;
+        private const float SharedMarkX = 216;
 
         private KeyboardShortcut Current => (KeyboardShortcut)Entry.BoxedValue;
 

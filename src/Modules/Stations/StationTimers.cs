@@ -66,8 +66,8 @@ namespace VikingQoL.Modules.Stations
             if (stop != null) return new List<string> { "Paused: " + stop };
 
             string approx = windmill ? "~" : "";
-            float ccsBaked = s.GetBakeTimer();
-            float firstIn = Mathf.Max(0f, s.m_secPerProduct - ccsBaked) / power;
+            float baked = s.GetBakeTimer();
+            float firstIn = Mathf.Max(0f, s.m_secPerProduct - baked) / power;
             float allDoneIn = firstIn + (queued - 1) * s.m_secPerProduct / power;
             string main = "Next in " + approx + Format(firstIn);
             if (queued > 1) main += " · all done in " + approx + Format(allDoneIn);
@@ -76,13 +76,13 @@ namespace VikingQoL.Modules.Stations
             if (s.m_maxFuel > 0 && s.m_fuelPerProduct > 0)
             {
                 // One piece of fuel covers secPerProduct/fuelPerProduct seconds.
-                float ccsPerSec = s.m_secPerProduct / s.m_fuelPerProduct;
-                float fuelLasts = fuel * ccsPerSec / power;
+                float secPerFuel = s.m_secPerProduct / s.m_fuelPerProduct;
+                float fuelLasts = fuel * secPerFuel / power;
                 string fuelLine = "Fuel lasts " + approx + Format(fuelLasts);
-                float shortfallCCS = allDoneIn - fuelLasts;
-                if (shortfallCCS > 0.5f) // ~half a second of slack — wind changes make exact maths moot
+                float shortfall = allDoneIn - fuelLasts;
+                if (shortfall > 0.5f) // ~half a second of slack — wind changes make exact maths moot
                 {
-                    int need = Mathf.Max(1, Mathf.CeilToInt(shortfallCCS * power / ccsPerSec - 0.01f));
+                    int need = Mathf.Max(1, Mathf.CeilToInt(shortfall * power / secPerFuel - 0.01f));
                     fuelLine += string.Format(" (need {0} more {1})", need,
                         Localization.instance.Localize(s.m_fuelItem.m_itemData.m_shared.m_name));
                 }
@@ -129,7 +129,7 @@ namespace VikingQoL.Modules.Stations
             {
                 // GetSlot is the game's own read: the prefab name, the seconds it has cooked, and the
                 // item's status (cooking/done/burnt).
-                station.GetSlot(i, out string item, out float cookedPct, out CookingStation.Status status, out _);
+                station.GetSlot(i, out string item, out float cookedTime, out CookingStation.Status status, out _);
                 if (item == "") continue;
 
                 string what;
@@ -139,9 +139,9 @@ namespace VikingQoL.Modules.Stations
                     var conversion = station.GetItemConversion(item);
                     if (conversion == null) continue; // not something this station cooks
                     if (status == CookingStation.Status.NotDone)
-                        what = "ready in " + Format(conversion.m_cookTime - cookedPct);
+                        what = "ready in " + Format(conversion.m_cookTime - cookedTime);
                     else if (station.m_canOvercookItems)
-                        what = "done, burns in " + Format(conversion.m_cookTime * 2f - cookedPct);
+                        what = "done, burns in " + Format(conversion.m_cookTime * 2f - cookedTime);
                     else
                         what = "done";
                 }

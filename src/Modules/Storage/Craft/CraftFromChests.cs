@@ -528,14 +528,14 @@ internal static class CraftFromChests
         }
         else if (_poolMode && _pool != null && IsLocalInventory(__instance))
         {
-            int chests = _pool.CountItems(name, itemQuality, worldLevelBased);
-            if (chests <= 0)
+            int inPool = _pool.CountItems(name, itemQuality, worldLevelBased);
+            if (inPool <= 0)
             {
                 return;
             }
             int inInventory = RawCount(__instance, name, itemQuality, worldLevelBased);
             int fromChests = StorageConfig.InventoryFirst.Value ? Math.Max(0, amount - inInventory) : amount;
-            fromChests = Math.Min(fromChests, chests);
+            fromChests = Math.Min(fromChests, inPool);
             if (fromChests <= 0)
             {
                 return;

@@ -62,11 +62,11 @@ namespace VikingQoL.Modules.Storage.Craft
                 if (need <= 0)
                     return;
                 var name = req.m_resItem.m_itemData.m_shared.m_name;
-                var invQty = CraftFromChests.TryCountForRequirement(player, name, out var inv, out var chests);
+                var chestsCounted = CraftFromChests.TryCountForRequirement(player, name, out var inv, out var chests);
                 var text = elementRoot.Find("res_amount").GetComponent<TMP_Text>();
                 FitToBox(text);
                 text.text = $"{Numbers.Short(inv + chests)}/{need}";
-                if (invQty)
+                if (chestsCounted)
                 {
                     var tip = elementRoot.GetComponent<UITooltip>();
                     if (tip != null)

@@ -22,7 +22,7 @@ namespace VikingQoL.Modules.Storage.Shared
             if (chest == null || TextInput.instance == null || !ChestLabels.CanRename(chest)) return;
 
             InventoryGui.instance.Hide();
-            TextInput.instance.RequestText(new ChestLabelReceiver(chest), "Chest name", 32);
+            TextInput.instance.RequestText(new ChestLabelReceiver(chest), "Chest name", ChestLabels.MaxLength);
         }
     }
 

@@ -23,7 +23,7 @@ namespace VikingQoL.Modules.Storage.Shared
 
         private const string RpcSetLabel = "VikingQoL_SetLabel";
         private const string RpcSetColor = "VikingQoL_SetLabelColor";
-        private const int MaxLength = 32;
+        internal const int MaxLength = 32;
         private const float ConfirmAfter = 1.5f;
         private const int MaxRetries = 2;
         private static readonly List<Pending> PendingChanges = new List<Pending>();

@@ -106,7 +106,7 @@ internal static class SharedChestUI
         var gridInv = grid.GetInventory();
 
         // Carry something, drop it on the chest or take it out of it.
-        if ((bool)__instance.m_dragGo)
+        if (__instance.m_dragGo)
         {
             var from = __instance.m_dragInventory;
             var carried = __instance.m_dragItem;
