@@ -20,7 +20,7 @@ internal static class ConsoleCommands
                 Terminal t = args.Context;
                 string sub = args.Length > 1 ? args[1].ToLowerInvariant() : "";
 
-                t.AddString("VikingQoL 1.4.0");
+                t.AddString($"VikingQoL {Plugin.Version}");
                 t.AddString(ConnectionLine());
                 foreach (string name in ConflictCheck.Found)
                 {

@@ -311,7 +311,7 @@ namespace VikingQoL.Modules.SettingsUI
             }
             AddServerTab(tabBar, pages);
 
-            UiKit.Text(UiKit.Place(UiKit.Child(_panel, "Version"), new Vector2(1, 1), new Vector2(1, 0.5f), new Vector2(-44, -34), new Vector2(200, 24)), "Version 1.4.0", UiKit.Font.Label, 14, UiKit.DimText, TextAlignmentOptions.MidlineRight);
+            UiKit.Text(UiKit.Place(UiKit.Child(_panel, "Version"), new Vector2(1, 1), new Vector2(1, 0.5f), new Vector2(-44, -34), new Vector2(200, 24)), "Version " + Plugin.Version, UiKit.Font.Label, 14, UiKit.DimText, TextAlignmentOptions.MidlineRight);
 
             _resetButton = UiKit.Button(UiKit.Place(UiKit.Child(_panel, "Reset"), new Vector2(0.5f, 0), new Vector2(0.5f, 0.5f), new Vector2(-200, 44), new Vector2(180, 46)), "Reset this tab", 16, ResetTab);
             UiKit.Button(UiKit.Place(UiKit.Child(_panel, "Close"), new Vector2(0.5f, 0), new Vector2(0.5f, 0.5f), new Vector2(200, 44), new Vector2(180, 46)), "Close", 16, Close);
